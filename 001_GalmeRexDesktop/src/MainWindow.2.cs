@@ -61,8 +61,8 @@ public sealed partial class MainWindow:Window{
   compare=new CheckBox{Content="Compare nearby",FontSize=12};
   compareTarget=new ComboBox{ItemsSource=new[]{"Nearby frame","Best frame"},SelectedIndex=0,MinWidth=120,FontSize=11,IsVisible=false,Margin=new(10,0,0,0)};
   visible=[];undo=new();
-  // Only diagnostic builds get a working update backend. Other builds get an updater built from
-  // nulls, so update code must cope with a missing backend.
+  // Diagnostic runs get a backend that never downloads; other runs pass nulls, which select the
+  // release backend and the saved settings.
   updates=Program.Diagnostic?new(new DiagnosticUpdateBackend(),new AppSettings(),_=>{}):new(null,null,null);
   settingsButton=Button("Settings",false);
   updateTimer=new DispatcherTimer{Interval=TimeSpan.FromHours(6)};
@@ -111,7 +111,7 @@ public sealed partial class MainWindow:Window{
   native.Children.Add(new Image{Source=new Bitmap(Avalonia.Platform.AssetLoader.Open(new Uri("avares://GalmeRex.Desktop/Assets/galmerex.png"))),Width=24,Height=24});
   var nativeTitle=Palette.Label("GalmeRex",13);nativeTitle.FontWeight=FontWeight.SemiBold;nativeTitle.Margin=new(9,0,0,0);
   nativeTitle.VerticalAlignment=VerticalAlignment.Center;Grid.SetColumn(nativeTitle,1);native.Children.Add(nativeTitle);
-  native.PointerPressed+=DragWindow;
+  native.PointerPressed+=TitleBarPressed;
   header.Children.Add(native);
   Grid banner=new(){ColumnDefinitions=new("*,Auto"),Margin=new(22,0,22,2)};Grid.SetRow(banner,1);
   StackPanel titles=new StackPanel{Orientation=Orientation.Horizontal,Spacing=12,VerticalAlignment=VerticalAlignment.Center};

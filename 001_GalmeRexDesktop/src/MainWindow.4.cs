@@ -86,7 +86,7 @@ public sealed partial class MainWindow : Window
                preview.TranslatePoint(new Point(0, 0), this)!.Value.X < chart.TranslatePoint(new Point(0, 0), this)!.Value.X,
             "exposure list, preview and quality evidence follow Atlas column order");
         object? savedSession = sessions.SelectedItem; int beforeFilter = visible.Count;
-        sessions.SelectedIndex = 1; Assert(visible.Count <= beforeFilter && visible.All(f => f.Session == ((SessionSummary)sessions.SelectedItem!).Session), "compact session selector scopes exposures");
+        sessions.SelectedIndex = 1; Assert(visible.Count <= beforeFilter && visible.All(f => f.Session == (string)sessions.SelectedItem!), "compact session selector scopes exposures");
         sessions.SelectedItem = savedSession;
         await NativeDesktopChecks.Verify(this, Assert);
         // Results are written only after every check, so an exception leaves no report and the

@@ -19,7 +19,7 @@ namespace GalmeRex.Desktop;
 public sealed partial class MainWindow : Window
 {
  /// <summary>Runs the real UI, project, preview, denoising, star inspection and processing workflows on the live window.</summary>
- private async Task InteractionTest(string output)
+ public async Task VerifyInteractions(string fixture, string output)
  {
    if(!Program.Diagnostic) throw new InvalidOperationException("UI verification requires an isolated diagnostic launch.");
    Directory.CreateDirectory(output);
@@ -84,7 +84,7 @@ public sealed partial class MainWindow : Window
      // The window is shrunk to the minimum size before the reset view and dropdown visibility
      // checks, because those checks measure against Bounds.Width at this size.
      Width=1120; Height=740; await Task.Delay(150);
-     Shot("minimum-zoom",144); ((Interactive)resetView).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+     Shot("minimum-zoom",144); ((Interactive)resetView).RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
      Check(viewport.Zoom==1 && viewport.Pan==new Avalonia.Vector(),"Reset view resets both zoom and position");
      var resetPosition=resetView.TranslatePoint(new Point(),this)!.Value;
      Check(resetPosition.X>=0 && resetPosition.X+resetView.Bounds.Width<=Bounds.Width,"Reset view stays visible at minimum window width");
@@ -100,17 +100,17 @@ public sealed partial class MainWindow : Window
        "comparison target offers Nearby and Best and defaults to Nearby");
      // Frames without a capture time sort as DateTime.MaxValue, so two undated frames measure zero
      // seconds apart; MinBy returns the first of equal distances.
-     var nearby=project!.Frames.Where(f=>f.Session==selected!.Session && f!=selected).MinBy(f=>Math.Abs(((f.Time??DateTime.MaxValue)-(selected!.Time??DateTime.MaxValue)).TotalSeconds))!;
+     var nearby=project!.Frames.Where(f=>f.Session==selected!.Session && f!=selected).MinBy(f=>Math.Abs(((f.Timestamp??DateTime.MaxValue)-(selected!.Timestamp??DateTime.MaxValue)).TotalSeconds))!;
      Check(ReferenceEquals(comparison.Frame,nearby),"Nearby compares the exposure closest in capture time");
      ((ComboBox)compareTarget).SelectedIndex=1; await WaitForPreviews(); await Task.Delay(150);
      var bestFrame=comparison.Frame;
-     var candidates=project.Frames.Where(f=>f.Session==selected!.Session&&f.Kept).ToArray();
+     var candidates=project.Frames.Where(f=>f.Session==selected!.Session&&f.Effective==Verdict.Keep).ToArray();
      Check(bestFrame!=null && comparison.Caption=="Best",$"Best selects a comparison exposure ({candidates.Length} kept candidates)");
      Check(comparison.HasImage,"Best comparison preview loads");
      // Best is accepted only if no kept frame beats it on score by more than .0001 while also
      // being rounder; above a score of .75 any lower elongation counts, below it the peer must be
      // rounder by more than .75.
-     Check(candidates.Contains(bestFrame) && !candidates.Any(f=>f.Kept && f.Score>bestFrame!.Score+.0001 && f.SpatialElongation is {} score && bestFrame.SpatialElongation is {} selectedScore && (f.Score>=.75 ? score<selectedScore : score+.75<selectedScore)),
+     Check(candidates.Contains(bestFrame) && !candidates.Any(f=>f.Effective==Verdict.Keep && f.Score>bestFrame!.Score+.0001 && f.Ellipticity is {} score && bestFrame.Ellipticity is {} selectedScore && (f.Score>=.75 ? score<selectedScore : score+.75<selectedScore)),
        "Best compares the highest-scoring, sharpest kept exposure in the session");
      Check(preview.Spatial && comparison.Spatial && preview.Viewport==comparison.Viewport,"Best comparison keeps Overlay and the shared viewport");
      Shot("best-comparison",144);
@@ -149,7 +149,7 @@ public sealed partial class MainWindow : Window
      var rawFits=File.ReadAllBytes(selected!.Path);
      using(var fits=File.OpenRead(selected.Path))
      {
-       long data=Fits.ReadHeader(fits).Data;
+       long data=Fits.ReadHeader(fits).DataStart;
        // Header cards are 80 bytes, so the scan steps card by card up to the data offset;
        // overwriting the keyword with COMMENT keeps the card length and leaves the file offsets
        // unchanged.
@@ -179,7 +179,7 @@ public sealed partial class MainWindow : Window
      Check(!((Control)memoryUsage).IsVisible && !memoryTimer.IsEnabled && memoryUsage.Text=="" && !((Control)progress).IsVisible,
        "finishing processing stops the timer and removes the memory statistic");
      Check(((InputElement)inspectElongation).IsEnabled,"selected measured frame enables star inspection");
-     ((Interactive)inspectElongation).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+     ((Interactive)inspectElongation).RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
      var inspector=starInspector!;
      await inspector.Loading; await Task.Delay(150);
      Check(inspector.HasDetail && inspector.Crops.Count>0 && inspector.Crops.Any(c=>c.Shape!=null),
@@ -214,7 +214,7 @@ public sealed partial class MainWindow : Window
      }
      single.Close();
      // Closing the window while detection is still loading cancels cleanly and leaves no inspection active.
-     ((Interactive)inspectElongation).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+     ((Interactive)inspectElongation).RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
      // Close is called before awaiting Loading, so detection is still running; awaiting afterwards
      // confirms that the cancelled load completes without leaving detail behind.
      var cancelled=starInspector!; cancelled.Close(); await cancelled.Loading;

@@ -37,5 +37,5 @@ public static class Palette
     /// </summary>
     public static IBrush Verdict(Verdict v) => v == GalmeRex.Engine.Verdict.Keep ? Keep : v == GalmeRex.Engine.Verdict.Reject ? Reject : Review;
     public static IBrush GraphVerdict(Verdict v) => v == GalmeRex.Engine.Verdict.Keep ? GraphKeep : v == GalmeRex.Engine.Verdict.Reject ? GraphReject : GraphReview;
-    public static TextBlock Label(string text, double size = 13, IBrush? color = null) => new() { Text = text, FontSize = size, Foreground = color ?? Text };
+    public static TextBlock Label(string text, double fontSize = 13, IBrush? color = null) => new() { Text = text, FontSize = fontSize, Foreground = color ?? Text };
 }

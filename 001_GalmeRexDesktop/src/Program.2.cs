@@ -23,29 +23,6 @@ public sealed record Metric(
     string Baseline,
     string Unit);
 
-static class Program
-{
-    [STAThread] static int Main(string[] args)
-    {
-        // Argument shape is program path, flag, then three values and the crop size in the sixth
-        // slot; any other count falls through to the normal app.
-        if (args is [_, "--star-inspector", _, _, _, var size])
-            return StarInspector.Run(int.Parse(size), args);
-        // Both diagnostic modes reuse one runner; the third element selects verify or apply.
-        if (args is [_, "--verify-update", var feed, var report])
-            return UpdateDiagnostics.Run([feed, report, "--verify"]).GetAwaiter().GetResult();
-        if (args is [_, "--update-probe", var probeFeed, var probeReport])
-            return UpdateDiagnostics.Run([probeFeed, probeReport, "--apply"]).GetAwaiter().GetResult();
-        // Velopack must run before Avalonia starts so install and update hooks can act and exit
-        // early.
-        VelopackApp.Build().SetArgs(args)
-            .WithSplashImage(new Uri("avares://GalmeRex.Desktop/Assets/logo.png"), streaming: false)
-            .WithAfterInstallFastCallback(version => { Console.WriteLine(version); Environment.Exit(0); })
-            .Run();
-        return AppBuilder.Configure<App>().UsePlatformDetect().StartWithClassicDesktopLifetime(args);
-    }
-}
-
 public sealed class StarInspector : Avalonia.Controls.Window
 {
     readonly List<WriteableBitmap> bitmaps = [];
@@ -83,9 +60,9 @@ public sealed class StarInspector : Avalonia.Controls.Window
 
     public StarInspector(
         Project project,
-        Frame? selected,
         string directory,
-        string? capture)
+        Frame? selected,
+        string? capture = null)
     {
         // Cancelling on Closing stops a running load before the bitmaps are disposed on Closed.
         Closing += (_, _) => cancellation.Cancel();

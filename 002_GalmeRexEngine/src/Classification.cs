@@ -160,7 +160,7 @@ public static class Classification
                 // also requires certain measurements. Any doubt, degradation or metadata warning
                 // leads to Review instead.
                 f.Automatic = reliable && (disappeared || (!uncertain && (cause || tracking)))
-                    ? Verdict.Rejected : (!reliable || uncertain || degraded || f.Warning != "") ? Verdict.Review : Verdict.Accepted;
+                    ? Verdict.Reject : (!reliable || uncertain || degraded || f.Warning != "") ? Verdict.Review : Verdict.Keep;
                 // Causes are listed in priority order, and this order must match the verdict logic
                 // above.
                 f.Cause = !reliable ? "Insufficient reliable session reference" : disappeared ? "Severe disappearance of reference stars" : uncertain ? "Uncertain alignment / reference photometry" :

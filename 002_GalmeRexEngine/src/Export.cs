@@ -52,7 +52,7 @@ public static class Export
         return b.ToString();
     }
 
-    public static async Task<(int linked, int copied)> AcceptedAsync(
+    public static async Task<(int Hardlinks, int Copies)> AcceptedAsync(
         Project p, string output, bool includeReview, bool hardlinks,
         IProgress<ProgressInfo>? progress, CancellationToken ct)
     {

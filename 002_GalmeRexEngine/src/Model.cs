@@ -2,13 +2,6 @@ using System.Text.Json.Serialization;
 
 namespace GalmeRex.Engine;
 
-public enum Verdict
-{
-    Pass,
-    Review,
-    Reject
-}
-
 public sealed record Evidence(string Metric, double Value, double Baseline, double Severity, string Message);
 
 /// <summary>

@@ -14,7 +14,7 @@ public static class SpatialReference
             // roughness, never fewer than one. With 7 frames, 7*2/5 = 2.
             var measured = accepted.Where(f => f.Stars.Count >= 30).Select(f => (Frame: f, Sky: Quality(f))).OrderBy(x => x.Sky).Take(Math.Max(1, accepted.Length * 2 / 5)).ToArray();
             if (measured.Length == 0) continue;
-            var population = Robust.Median(measured.Select(x => x.Frame.StarCount));
+            var population = Robust.Median(measured.Select(x => (double)x.Frame.StarCount));
             // The anchor has the star count closest to the median, relative to that median, plus
             // the lowest ellipticity. For example, 90 stars against a median of 100 with
             // ellipticity 0.05 scores 0.15.

@@ -7,6 +7,6 @@ public sealed record Transform(
     /// Similarity transform: rotation and uniform scale from A and B, then translation by Tx and
     /// Ty.
     /// </summary>
-    public (double x, double y) Apply(double x, double y) =>
+    public (double X, double Y) Apply(double x, double y) =>
         (A * x - B * y + Tx, B * x + A * y + Ty);
 }
