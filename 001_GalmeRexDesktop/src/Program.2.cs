@@ -72,7 +72,13 @@ public sealed class StarInspector : Avalonia.Controls.Window
             cancellation.Dispose();
         };
         var token = cancellation.Token;
-        var panel = new Avalonia.Controls.StackPanel { Spacing = 14 };
+        var panel = new Avalonia.Controls.StackPanel { Spacing = 14, Margin = new(22) };
+        panel.Children.Add(new TextBlock { Text = "Loading stars…", Foreground = Palette.Muted });
+        // Two 130-pixel crop columns beside the row numbers; the rows scroll, the text wraps.
+        Title = $"Inspect elongation · {selected?.Name}";
+        Background = Palette.Background;
+        Width = 720; Height = 760; MinWidth = 660; MinHeight = 520;
+        Content = new Avalonia.Controls.ScrollViewer { Content = panel, HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled };
         Opened += (_, _) => Loading = LoadAsync();
         async Task LoadAsync()
         {
