@@ -4,7 +4,11 @@ namespace GalmeRex.Desktop;
 
 public sealed class AppSettings
 {
-    public static string DataDirectory => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GalmeRex");
+    /// <summary>
+    /// Create asks for the folder to be made when missing; without it a new user's empty path would
+    /// put the data in the working directory.
+    /// </summary>
+    public static string DataDirectory => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "GalmeRex");
     public static string SettingsPath => Path.Combine(DataDirectory, "settings.json");
     public bool AutomaticallyCheckForUpdates { get; set; } = true;
     public DateTimeOffset? LastUpdateCheck { get; set; }

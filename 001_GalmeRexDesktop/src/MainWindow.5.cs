@@ -41,7 +41,7 @@ public sealed partial class MainWindow : Window
             // The first 16 hex characters (64 bits) of the SHA-256 of the source path name the
             // project directory, so reopening the same folder finds its cached measurements again.
             var key = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(source)))[..16];
-            projectDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GalmeRex", "Projects", key);
+            projectDirectory = Path.Combine(AppSettings.DataDirectory, "Projects", key);
             project = File.Exists(Path.Combine(projectDirectory, "project.json")) ? ProjectStore.Load(projectDirectory) : null;
         }
         Busy(true);
