@@ -53,6 +53,7 @@ public class DesktopTests(DesktopFixture fixture)
             var projects = Path.Combine(DataFolder(home.Path), "Projects");
             string Project() => Directory.GetDirectories(projects).Single();
             Assert.True(Desktop.Eventually(() => Directory.Exists(projects) && File.Exists(Path.Combine(Project(), "project.json"))));
+            Assert.False(ProjectStore.Load(Project()).Complete, "closing cancels the run and keeps what it measured");
 
             void Reanalyze()
             {
@@ -60,7 +61,7 @@ public class DesktopTests(DesktopFixture fixture)
                 Screen.Click(Main, AnalyzeX, ButtonRow);
                 Screen.Click("Analyze lights", 86, -41);
             }
-            // Closing cancelled the run; reanalysis of the current source finishes it.
+            // Reanalysis of the current source finishes the cancelled run.
             Reanalyze();
             Assert.True(Desktop.Eventually(() => ProjectStore.Load(Project()).Complete, 120));
             var catalogs = Directory.GetFiles(Path.Combine(Project(), "catalogs")).ToDictionary(f => f, File.GetLastWriteTimeUtc);
@@ -199,8 +200,11 @@ public class DesktopTests(DesktopFixture fixture)
         Assert.Equal(0, Desktop.Run(temp.Path, "--smoke", fixture.CopyProject(Path.Combine(temp.Path, "project")), report));
         var lines = File.ReadAllLines(report);
         Assert.All(lines, l => Assert.Matches("^(PASS|FAIL) ", l));
-        Assert.Contains("PASS manual override updates verdict", lines);
-        Assert.Contains("PASS compact session selector scopes exposures", lines);
+        // The review queue, its filters and sort, the chart metric, the evidence panel and decisions.
+        foreach (var check in new[] { "all-frame filter", "reject filter includes manual override", "metric sorting",
+            "compact session selector scopes exposures", "graph metric switching", "manual override updates verdict",
+            "reset restores automatic verdict", "decision evidence and measurements visible without expanding a panel" })
+            Assert.Contains("PASS " + check, lines);
     }
 
     [Fact]
