@@ -87,7 +87,7 @@ public class DesktopTests(DesktopFixture fixture)
                 Screen.Keys(Main, key);
                 Assert.True(Desktop.Eventually(() => FrameOf(project, name).Override == expected), $"{key} on {name}");
             }
-            Screen.Window(Main); Thread.Sleep(2000);
+            Screen.Window(Main); Thread.Sleep(3000);
             Press("3", "light_000.fit", Verdict.Reject);
             Press("2", "light_001.fit", Verdict.Review);
             Press("1", "light_002.fit", Verdict.Keep);
@@ -109,7 +109,7 @@ public class DesktopTests(DesktopFixture fixture)
         var app = Desktop.Start(temp.Path, "--project", project);
         try
         {
-            Screen.Window(Main); Thread.Sleep(2000);
+            Screen.Window(Main); Thread.Sleep(3000);
             // The clouded light_025 stands high above its neighbours under the default metric.
             Screen.Click(Main, 1244, 248);
             Screen.Keys(Main, "1");

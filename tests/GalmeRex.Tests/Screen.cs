@@ -28,6 +28,7 @@ static class Screen
     public static void Click(string title, int x, int y)
     {
         var window = Window(title);
+        Thread.Sleep(500);
         var info = Run("xwininfo", "-id", window).Split('\n').Select(l => l.Split(':')).Where(p => p.Length == 2)
             .ToDictionary(p => p[0].Trim(), p => int.TryParse(p[1].Trim(), out var v) ? v : 0);
         Run("xdotool", "windowactivate", "--sync", window);
@@ -47,6 +48,8 @@ static class Screen
     /// <summary>Answers the desktop's folder dialog: home folder, location bar, the folder, Return.</summary>
     public static void ChooseFolder(string title, string folder)
     {
+        Window(title);
+        Thread.Sleep(700);
         Keys(title, "alt+Home", "ctrl+l");
         Run("xdotool", "type", "--delay", "10", folder.TrimEnd('/') + "/");
         Thread.Sleep(300);
