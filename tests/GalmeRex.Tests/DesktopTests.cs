@@ -74,71 +74,62 @@ public class DesktopTests(DesktopFixture fixture)
         finally { Stop(app); }
     }
 
-    [Fact]
-    public void ProjectOpenedAtStartTakesKeyDecisionsAndUndo()
+    /// <summary>Starts the program on a copy of the project, as --project does, and acts on its window.</summary>
+    void WithProject(Action<string, string> act)
     {
         using var temp = new TempFolder();
-        var project = fixture.CopyProject(temp.Path);
+        var project = fixture.CopyProject(Path.Combine(temp.Path, "project"));
         var app = Desktop.Start(temp.Path, "--project", project);
         try
         {
-            void Press(string key, string name, Verdict? expected)
-            {
-                Screen.Keys(Main, key);
-                Assert.True(Desktop.Eventually(() => FrameOf(project, name).Override == expected), $"{key} on {name}");
-            }
             Screen.Window(Main); Thread.Sleep(3000);
-            Press("3", "light_000.fit", Verdict.Reject);
-            Press("2", "light_001.fit", Verdict.Review);
-            Press("1", "light_002.fit", Verdict.Keep);
-            Press("ctrl+z", "light_002.fit", null);
-            Screen.Keys(Main, "k");
-            Press("3", "light_003.fit", Verdict.Reject);
-            Screen.Keys(Main, "j");
-            Press("2", "light_003.fit", Verdict.Review);
-            Assert.Equal(Verdict.Reject, FrameOf(project, "light_000.fit").Override);
+            act(project, temp.Path);
         }
         finally { Stop(app); }
     }
 
     [Fact]
-    public void ClickingAChartPointSelectsItsFrame()
+    public void ProjectOpenedAtStartTakesKeyDecisionsAndUndo() => WithProject((project, _) =>
     {
-        using var temp = new TempFolder();
-        var project = fixture.CopyProject(temp.Path);
-        var app = Desktop.Start(temp.Path, "--project", project);
-        try
+        void Press(string key, string name, Verdict? expected)
         {
-            Screen.Window(Main); Thread.Sleep(3000);
-            // The clouded light_025 stands high above its neighbours under the default metric.
-            Screen.Click(Main, 1244, 248);
-            Screen.Keys(Main, "1");
-            Assert.True(Desktop.Eventually(() => FrameOf(project, "light_025.fit").Override == Verdict.Keep));
+            Screen.Keys(Main, key);
+            Assert.True(Desktop.Eventually(() => FrameOf(project, name).Override == expected), $"{key} on {name}");
         }
-        finally { Stop(app); }
-    }
+        Press("3", "light_000.fit", Verdict.Reject);
+        Press("2", "light_001.fit", Verdict.Review);
+        Press("1", "light_002.fit", Verdict.Keep);
+        Press("ctrl+z", "light_002.fit", null);
+        Screen.Keys(Main, "k");
+        Press("3", "light_003.fit", Verdict.Reject);
+        Screen.Keys(Main, "j");
+        Press("2", "light_003.fit", Verdict.Review);
+        Assert.Equal(Verdict.Reject, FrameOf(project, "light_000.fit").Override);
+    });
 
     [Fact]
-    public void ExportAcceptedWritesNumberedLightsAndManifests()
+    public void ClickingAChartPointSelectsItsFrame() => WithProject((project, _) =>
     {
-        using var temp = new TempFolder();
-        var output = Directory.CreateDirectory(Path.Combine(temp.Path, "export")).FullName;
-        var app = Desktop.Start(temp.Path, "--project", fixture.CopyProject(Path.Combine(temp.Path, "project")));
-        try
-        {
-            Screen.Window(Main); Thread.Sleep(1500);
-            Screen.Click(Main, ExportX, ButtonRow);
-            Screen.Click("Export accepted lights", 107, -40);
-            Screen.ChooseFolder("Choose an empty output folder for accepted lights", output);
-            var accepted = Path.Combine(output, "accepted.txt");
-            Assert.True(Desktop.Eventually(() => File.Exists(accepted)));
-            Assert.Equal(39, File.ReadAllLines(accepted).Length);
-            Assert.True(File.Exists(Path.Combine(output, "000001_light_000.fit")));
-            Assert.False(File.Exists(Path.Combine(output, "000011_light_010.fit")));
-            Assert.Equal(43, File.ReadAllLines(Path.Combine(output, "decisions.csv")).Length);
-        }
-        finally { Stop(app); }
-    }
+        // The clouded light_025 stands high above its neighbours under the default metric.
+        Screen.Click(Main, 1244, 248);
+        Screen.Keys(Main, "1");
+        Assert.True(Desktop.Eventually(() => FrameOf(project, "light_025.fit").Override == Verdict.Keep));
+    });
+
+    [Fact]
+    public void ExportAcceptedWritesNumberedLightsAndManifests() => WithProject((_, folder) =>
+    {
+        var output = Directory.CreateDirectory(Path.Combine(folder, "export")).FullName;
+        Screen.Click(Main, ExportX, ButtonRow);
+        Screen.Click("Export accepted lights", 107, -40);
+        Screen.ChooseFolder("Choose an empty output folder for accepted lights", output);
+        var accepted = Path.Combine(output, "accepted.txt");
+        Assert.True(Desktop.Eventually(() => File.Exists(accepted)));
+        Assert.Equal(39, File.ReadAllLines(accepted).Length);
+        Assert.True(File.Exists(Path.Combine(output, "000001_light_000.fit")));
+        Assert.False(File.Exists(Path.Combine(output, "000011_light_010.fit")));
+        Assert.Equal(43, File.ReadAllLines(Path.Combine(output, "decisions.csv")).Length);
+    });
 
     [Fact]
     public void SettingsSavesTheAutomaticCheckToggleAcrossRestarts()
