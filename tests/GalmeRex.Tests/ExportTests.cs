@@ -1,8 +1,9 @@
 namespace GalmeRex.Tests;
 
-public class ExportTests
+public class ExportTests : IDisposable
 {
     readonly TempFolder temp = new();
+    public void Dispose() => temp.Dispose();
     string Input => Path.Combine(temp.Path, "input");
     string Output(string name) => Path.Combine(temp.Path, name);
 

@@ -19,7 +19,7 @@ public class UpdateRuleTests
     {
         using var temp = new TempFolder();
         var path = Path.Combine(temp.Path, "settings.json");
-        void Default() => Assert.Equal((true, (DateTimeOffset?)null), (AppSettings.Load(path).AutomaticallyCheckForUpdates, AppSettings.Load(path).LastUpdateCheck));
+        void Default() { var loaded = AppSettings.Load(path); Assert.Equal((true, (DateTimeOffset?)null), (loaded.AutomaticallyCheckForUpdates, loaded.LastUpdateCheck)); }
         Default();
         File.WriteAllText(path, "{ not json");
         Default();
