@@ -78,7 +78,7 @@ public sealed class StarInspector : Avalonia.Controls.Window
         Title = $"Inspect elongation · {selected?.Name}";
         Background = Palette.Background;
         Width = 720; Height = 760; MinWidth = 660; MinHeight = 520;
-        Content = new Avalonia.Controls.ScrollViewer { Content = panel, HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled };
+        Content = new Avalonia.Controls.ScrollViewer { Content = panel, Background = Palette.Background, HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled };
         Opened += (_, _) => Loading = LoadAsync();
         async Task LoadAsync()
         {

@@ -180,6 +180,9 @@ public class DesktopTests(DesktopFixture fixture)
         var image = Path.Combine(temp.Path, "stars.png");
         Assert.Equal(0, Desktop.Run(temp.Path, "--capture-stars", fixture.Project, image, "light_010"));
         Assert.Equal((720, 760), Png(image));
+        // The margin shows the inspector's dark background, opaque as in its window.
+        using (var bitmap = SkiaSharp.SKBitmap.Decode(image))
+            Assert.Equal(new SkiaSharp.SKColor(0x15, 0x16, 0x17), bitmap.GetPixel(4, 4));
         Assert.NotEqual(0, Desktop.Run(temp.Path, "--capture-stars", fixture.Project, Path.Combine(temp.Path, "none.png"), "no-such-frame"));
     }
 
