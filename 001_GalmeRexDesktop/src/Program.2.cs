@@ -76,7 +76,6 @@ public sealed class StarInspector : Avalonia.Controls.Window
         panel.Children.Add(new TextBlock { Text = "Loading stars…", Foreground = Palette.Muted });
         // Two 130-pixel crop columns beside the row numbers; the rows scroll, the text wraps.
         Title = $"Inspect elongation · {selected?.Name}";
-        Background = Palette.Background;
         Width = 720; Height = 760; MinWidth = 660; MinHeight = 520;
         Content = new Avalonia.Controls.ScrollViewer { Content = panel, Background = Palette.Background, HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled };
         Opened += (_, _) => Loading = LoadAsync();
