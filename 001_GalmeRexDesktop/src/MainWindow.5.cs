@@ -35,14 +35,16 @@ public sealed partial class MainWindow : Window
         // was open.
         if (source is null || updates.Applying) return;
         // Only a different folder switches the project directory; reanalyzing the same one reuses
-        // the loaded project as the cache.
+        // the loaded project as the cache. The switch takes effect when the run's project loads, so
+        // a failed or early-cancelled run leaves the shown project in charge.
+        var directory = projectDirectory; var cached = project;
         if (project?.Source != source)
         {
             // The first 16 hex characters (64 bits) of the SHA-256 of the source path name the
             // project directory, so reopening the same folder finds its cached measurements again.
             var key = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(source)))[..16];
-            projectDirectory = Path.Combine(AppSettings.DataDirectory, "Projects", key);
-            project = File.Exists(Path.Combine(projectDirectory, "project.json")) ? ProjectStore.Load(projectDirectory) : null;
+            directory = Path.Combine(AppSettings.DataDirectory, "Projects", key);
+            cached = File.Exists(Path.Combine(directory, "project.json")) ? ProjectStore.Load(directory) : null;
         }
         Busy(true);
         cancellation = new();
@@ -55,26 +57,26 @@ public sealed partial class MainWindow : Window
         });
         try
         {
-            // Capture the project before the background run, because the lambda reassigns project
-            // and the analyzer must receive the prior state.
-            var previous = project;
+            // Capture the cached project before the background run, because the lambda reassigns
+            // project and the analyzer must receive the prior state.
+            var previous = cached;
             // Analysis runs off the UI thread, and progress reaches the controls through Progress,
             // which posts to the context it was created on.
             await Task.Run(async () =>
-                project = await new Analyzer().AnalyzeAsync(source, projectDirectory, previous, analysisProgress, cancellation.Token));
-            LoadProject(projectDirectory);
+                project = await new Analyzer().AnalyzeAsync(source, directory, previous, analysisProgress, cancellation.Token));
+            LoadProject(directory);
         }
         catch (OperationCanceledException)
         {
             // A cancelled run may still have written project.json with its finished measurements,
             // so reload only if the file exists.
-            if (File.Exists(Path.Combine(projectDirectory, "project.json"))) LoadProject(projectDirectory);
+            if (File.Exists(Path.Combine(directory, "project.json"))) LoadProject(directory);
             status.Text = "Cancelled · completed measurements saved; reanalyze to resume";
         }
         catch (ResourcePressureException ex)
         {
             // Same as cancellation: keep whatever measurements were saved before the pause.
-            if (File.Exists(Path.Combine(projectDirectory, "project.json"))) LoadProject(projectDirectory);
+            if (File.Exists(Path.Combine(directory, "project.json"))) LoadProject(directory);
             status.Text = "Paused safely for RAM pressure · completed measurements saved";
             await Message("RAM headroom unavailable", ex.Message);
         }

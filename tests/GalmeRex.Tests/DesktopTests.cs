@@ -70,6 +70,16 @@ public class DesktopTests(DesktopFixture fixture)
             Assert.True(Desktop.Eventually(() => ProjectStore.Load(Project()).Updated > updated, 120));
             Assert.All(catalogs, c => Assert.Equal(c.Value, File.GetLastWriteTimeUtc(c.Key)));
             Assert.Equal(42, ProjectStore.Load(Project()).Frames.Count(f => f.Measured));
+
+            // A folder without lights fails, and the analysed project still takes the decisions.
+            using var empty = new TempFolder();
+            Thread.Sleep(1000);
+            Screen.Click(Main, AnalyzeX, ButtonRow);
+            Screen.Click("Analyze lights", 210, -41);
+            Screen.ChooseFolder("Choose a folder containing raw FITS lights", empty.Path);
+            Screen.Click("Analysis could not finish", 40, -41);
+            Screen.Keys(Main, "3");
+            Assert.True(Desktop.Eventually(() => ProjectStore.Load(Project()).Frames.Any(f => f.Override == Verdict.Reject)));
         }
         finally { Stop(app); }
     }
