@@ -59,7 +59,7 @@ public static class SkyOverlay
             if(!double.IsFinite(v)||!double.IsFinite(threshold)||threshold<=0||v<=threshold)return(byte)0;
             // Value 128 means twice the threshold; any cell above the threshold maps to at least 1
             // and is capped at 255.
-            var excess=v/(2*threshold);
+            var excess=(v-threshold)/(2*threshold);
             return(byte)Math.Clamp(Math.Round(255*excess),1,255);
         }).ToArray();
     }

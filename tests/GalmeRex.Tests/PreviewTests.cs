@@ -24,4 +24,14 @@ public class PreviewTests
         Assert.True(Spread(denoised.Pixels) < Spread(noisy.Pixels) * .6, $"{Spread(denoised.Pixels)} vs {Spread(noisy.Pixels)}");
         Assert.Equal(500, denoised.Pixels.Average(), 0.5);
     }
+
+    [Fact]
+    public void TheSkyOverlayGradesExcessUpwardFromTheThreshold()
+    {
+        // A scatter of one puts the threshold at five; 128 stands for twice the threshold.
+        var residual = new double[SkyModel.Count];
+        residual[0] = 5.5; residual[1] = 10; residual[2] = 20;
+        var mask = SkyOverlay.ExcessMask(residual, Enumerable.Repeat(1.0, SkyModel.Count).ToArray());
+        Assert.Equal(new byte[] { 13, 128, 255, 0 }, mask[..4]);
+    }
 }
