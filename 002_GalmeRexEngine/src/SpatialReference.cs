@@ -42,6 +42,9 @@ public static class SpatialReference
             foreach (var f in accepted)
             {
                 ct.ThrowIfCancellationRequested();
+                // Flux measured against another anchor is dropped first, so a frame that is not
+                // measured again below holds none rather than stale flux.
+                if (f.ForcedReferenceId != name) f.ForcedFlux = [];
                 // Only aligned frames are measured, and only when the cache is missing, stale or
                 // sized for a different star count.
                 if (f.Alignment.Length == 4 && (f.ForcedReferenceId != name || f.ForcedFlux.Length != stars))

@@ -25,5 +25,13 @@ public class AnalysisTests
         var loaded = ProjectStore.Load(directory);
         Assert.True(loaded.Complete);
         Assert.Equal(project.Frames.Select(f => (f.Name, f.Automatic)), loaded.Frames.Select(f => (f.Name, f.Automatic)));
+
+        // A frame that can no longer be read keeps no flux measured against another anchor.
+        var stale = project.Frames.Single(f => f.Name == "light_005.fit");
+        stale.ForcedReferenceId = "another anchor"; stale.ForcedFlux = stale.ForcedFlux.Select(v => v / 2).ToArray();
+        File.WriteAllBytes(stale.Path, []);
+        await SpatialReference.RunAsync(project.Frames, null, CancellationToken.None);
+        Assert.NotEqual("", stale.Error);
+        Assert.Equal(0, stale.Transparency);
     }
 }
