@@ -10,8 +10,10 @@ public sealed class Analyzer
         IProgress<ProgressInfo>? progress, CancellationToken ct, int workers = 0)
     {
         // Paths are matched case-insensitively, so a frame whose path differs only in case still
-        // inherits its earlier decisions.
-        var previous = existing?.Frames.ToDictionary(f => f.Path, StringComparer.OrdinalIgnoreCase)
+        // inherits its earlier decisions; an exact match is taken first, so two paths that differ
+        // only in case each keep their own.
+        var exact = existing?.Frames.ToDictionary(f => f.Path) ?? new Dictionary<string, Frame>();
+        var previous = existing?.Frames.DistinctBy(f => f.Path, StringComparer.OrdinalIgnoreCase).ToDictionary(f => f.Path, StringComparer.OrdinalIgnoreCase)
                        ?? new Dictionary<string, Frame>();
         var frames = new List<Frame>();
         var paths = Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories)
@@ -26,7 +28,7 @@ public sealed class Analyzer
                 frame = Fits.Inspect(path);
                 // Manual overrides are copied even when the measurement is redone, so a changed
                 // file keeps its reviewer's decision.
-                if (previous.TryGetValue(frame.Path, out var old))
+                if (exact.TryGetValue(frame.Path, out var old) || previous.TryGetValue(frame.Path, out old))
                 {
                     // Manual decisions are scientific annotations, not presentation state.
                     frame.Override = old.Override; frame.Note = old.Note; frame.ReviewedAt = old.ReviewedAt;

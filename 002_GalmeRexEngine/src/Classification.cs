@@ -172,7 +172,7 @@ public static class Classification
                 if (!elongated) f.Evidence.Add(new("FWHM", f.Fwhm, f.Baselines["FWHM"], 0, "Stellar width is within the practical tolerance of nearby clear frames"));
                 // This adds the all-clear note only when the FWHM tolerance note is the sole piece
                 // of evidence.
-                if (f.Evidence.Count == 1) f.Evidence.Add(new("Reference", f.Transparency, f.Baselines["Stellar flux"], 0, "Aligned sky structure, stellar flux and morphology show no substantial degradation"));
+                if (!elongated && f.Evidence.Count == 1) f.Evidence.Add(new("Reference", f.Transparency, f.Baselines["Stellar flux"], 0, "Aligned sky structure, stellar flux and morphology show no substantial degradation"));
                 // Score example: cloud significance 5, flux ratio 0.8 and FWHM ratio 1.2 give
                 // 100-20-5-2 = 73, clamped to the range 0 to 100.
                 f.Score = Math.Clamp(100 - 4*Math.Max(0,f.CloudSignificance) - 25*Math.Max(0,1-fluxRatio) - 10*Math.Max(0,fwhmRatio-1), 0, 100);
