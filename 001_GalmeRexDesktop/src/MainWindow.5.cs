@@ -36,15 +36,16 @@ public sealed partial class MainWindow : Window
         if (source is null || updates.Applying) return;
         // Only a different folder switches the project directory; reanalyzing the same one reuses
         // the loaded project as the cache. The switch takes effect when the run's project loads, so
-        // a failed or early-cancelled run leaves the shown project in charge.
-        var directory = projectDirectory; var cached = project;
+        // a failed or early-cancelled run leaves the shown project in charge. The prior state is
+        // captured here because the background run reassigns project.
+        var directory = projectDirectory; var previous = project;
         if (project?.Source != source)
         {
             // The first 16 hex characters (64 bits) of the SHA-256 of the source path name the
             // project directory, so reopening the same folder finds its cached measurements again.
             var key = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(source)))[..16];
             directory = Path.Combine(AppSettings.DataDirectory, "Projects", key);
-            cached = File.Exists(Path.Combine(directory, "project.json")) ? ProjectStore.Load(directory) : null;
+            previous = File.Exists(Path.Combine(directory, "project.json")) ? ProjectStore.Load(directory) : null;
         }
         Busy(true);
         cancellation = new();
@@ -57,9 +58,6 @@ public sealed partial class MainWindow : Window
         });
         try
         {
-            // Capture the cached project before the background run, because the lambda reassigns
-            // project and the analyzer must receive the prior state.
-            var previous = cached;
             // Analysis runs off the UI thread, and progress reaches the controls through Progress,
             // which posts to the context it was created on.
             await Task.Run(async () =>
