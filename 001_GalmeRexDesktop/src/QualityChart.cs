@@ -7,6 +7,12 @@ using System.Globalization;
 
 namespace GalmeRex.Desktop;
 
+public sealed record Metric(
+    string Name,
+    Func<Frame, double> Value,
+    string Baseline,
+    string Unit);
+
 public sealed class QualityChart:Control{
  /// <summary>
  /// An empty third field means the metric has no reference trend.

@@ -6,22 +6,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text.Json;
-using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
 using GalmeRex.Engine;
-using Velopack;
-using Velopack.Locators;
-using Velopack.Sources;
 
 namespace GalmeRex.Desktop;
-
-public sealed record Metric(
-    string Name,
-    Func<Frame, double> Value,
-    string Baseline,
-    string Unit);
 
 public sealed class StarInspector : Avalonia.Controls.Window
 {
@@ -218,47 +207,5 @@ public sealed class StarCropView : Avalonia.Controls.Control
         context.DrawLine(new Pen(Palette.Progress, 1.2), Map(-a, 0), Map(a, 0));
         // The short axis is drawn in the review colour to tell it from the long axis.
         context.DrawLine(new Pen(Palette.Review, 1d), Map(0, -b), Map(0, b));
-    }
-}
-
-static class UpdateDiagnostics
-{
-    public static async Task<int> Run(string[] args)
-    {
-        string report = Path.GetFullPath(args[2]);
-        try
-        {
-            // Only the exact hosted feed address is used as a remote source; any other value is
-            // treated as a local path and made absolute.
-            string feed = args[1] == "https://git.example/owner/GalmeRex" ? args[1] : Path.GetFullPath(args[1]);
-            var options = new UpdateOptions { ExplicitChannel = OperatingSystem.IsWindows() ? "win-x64" : "linux-x64" };
-            var manager = feed == "https://git.example/owner/GalmeRex"
-                ? new UpdateManager(new GiteaSource(feed, null, false), options)
-                : new UpdateManager(feed, options);
-            // An uninstalled run cannot check or stage updates, so this fails early and the
-            // message is appended to the report.
-            if (!manager.IsInstalled) throw new InvalidOperationException("Probe requires an installed Windows package or Linux AppImage.");
-            var update = await manager.CheckForUpdatesAsync();
-            if (update is not null) await manager.DownloadUpdatesAsync(update);
-            var result = new
-            {
-                current = manager.CurrentVersion?.ToString(),
-                available = update?.TargetFullRelease.Version.ToString(),
-                prepared = manager.UpdatePendingRestart?.Version.ToString()
-            };
-            // Each run appends one JSON line, so repeated probes accumulate in the same report
-            // instead of overwriting it.
-            File.AppendAllText(report, JsonSerializer.Serialize(result) + Environment.NewLine);
-            if (update is not null && args.Contains("--apply"))
-                manager.WaitExitThenApplyUpdates(update.TargetFullRelease, true, true, ["--verify-update", feed, report]);
-            return 0;
-        }
-        catch (Exception error)
-        {
-            // Failures are written to the report as well, and the exit code 1 lets a caller tell
-            // them apart from success.
-            File.AppendAllText(report, error + Environment.NewLine);
-            return 1;
-        }
     }
 }
