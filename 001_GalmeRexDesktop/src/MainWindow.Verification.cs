@@ -36,18 +36,18 @@ public sealed partial class MainWindow : Window
    }
 
    Check(project==null && selected==null && visible.Count==0,"ordinary startup starts a fresh session");
-   Check(((ComboBox)compareTarget).SelectedIndex==0 && !((Control)compareTarget).IsVisible,"each launch starts comparing against the nearby exposure");
-   Check(!((Control)memoryUsage).IsVisible && !memoryTimer.IsEnabled && !((Control)progress).IsVisible && !((InputElement)inspectElongation).IsEnabled,
+   Check(compareTarget.SelectedIndex==0 && !compareTarget.IsVisible,"each launch starts comparing against the nearby exposure");
+   Check(!memoryUsage.IsVisible && !memoryTimer.IsEnabled && !progress.IsVisible && !inspectElongation.IsEnabled,
      "idle startup hides processing stats and disables star inspection");
-   Check(((TemplatedControl)this).Background==Palette.Background && TransparencyBackgroundFallback==Palette.Background && NativeWindowBackground.IsApplied(this),
+   Check(Background==Palette.Background && TransparencyBackgroundFallback==Palette.Background && NativeWindowBackground.IsApplied(this),
      "managed and native startup backgrounds match the application grey");
    Shot("fresh-session",96);
 
    await updates.Check(false);
-   Check(((TemplatedControl)settingsButton).Background==Palette.Update && ((StyledElement)settingsButton).Classes.Contains("update-available"),
+   Check(settingsButton.Background==Palette.Update && settingsButton.Classes.Contains("update-available"),
      "available update turns Settings cerulean blue");
    UpdateSettingsButton(false);
-   Check(((TemplatedControl)settingsButton).Background==Palette.Raised && !((StyledElement)settingsButton).Classes.Contains("update-available"),
+   Check(settingsButton.Background==Palette.Raised && !settingsButton.Classes.Contains("update-available"),
      "no update restores the normal Settings color");
    UpdateSettingsButton(true);
    LoadProject(Path.GetFullPath(fixture)); await WaitForPreviews(); await Task.Delay(200);
@@ -76,7 +76,7 @@ public sealed partial class MainWindow : Window
      double zoom=viewport.Zoom; Avalonia.Vector pan=viewport.Pan;
      Select(visible.Skip(1).First()); await WaitForPreviews();
      Check(viewport.Zoom==zoom && viewport.Pan==pan,"zoom and position persist when switching frames");
-     ((ComboBox)previewMode).SelectedIndex=1; displayStretch.Value=0.26; ((ToggleButton)spatial).IsChecked=true; ((ToggleButton)compare).IsChecked=true; await WaitForPreviews(); await Task.Delay(150);
+     previewMode.SelectedIndex=1; displayStretch.Value=0.26; spatial.IsChecked=true; compare.IsChecked=true; await WaitForPreviews(); await Task.Delay(150);
      Check(preview.Viewport==comparison.Viewport && viewport.Zoom==zoom && viewport.Pan==pan,"comparison, overlay and denoised view preserve the same viewport");
      Shot("comparison-overlay",96);
      Check(preview.Spatial && comparison.Spatial && comparison.HasImage, "Overlay applies to both loaded comparison frames");
@@ -84,25 +84,25 @@ public sealed partial class MainWindow : Window
      // The window is shrunk to the minimum size before the reset view and dropdown visibility
      // checks, because those checks measure against Bounds.Width at this size.
      Width=1120; Height=740; await Task.Delay(150);
-     Shot("minimum-zoom",144); ((Interactive)resetView).RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+     Shot("minimum-zoom",144); resetView.RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
      Check(viewport.Zoom==1 && viewport.Pan==new Avalonia.Vector(),"Reset view resets both zoom and position");
      var resetPosition=resetView.TranslatePoint(new Point(),this)!.Value;
      Check(resetPosition.X>=0 && resetPosition.X+resetView.Bounds.Width<=Bounds.Width,"Reset view stays visible at minimum window width");
      Shot("minimum-reset",144);
-     ((ToggleButton)spatial).IsChecked=false;
+     spatial.IsChecked=false;
      Check(!preview.Spatial && !comparison.Spatial,"Overlay turns off on both frames");
-     ((ToggleButton)spatial).IsChecked=true; ((ToggleButton)compare).IsChecked=false; ((ToggleButton)compare).IsChecked=true; Select(visible[0]); await WaitForPreviews(); await Task.Delay(150);
+     spatial.IsChecked=true; compare.IsChecked=false; compare.IsChecked=true; Select(visible[0]); await WaitForPreviews(); await Task.Delay(150);
      Check(preview.Spatial && comparison.Spatial && comparison.HasImage,"Overlay persists on both panes after toggling comparison and changing frame");
      Shot("comparison-fit",144);
      // Both entries are read as strings, so the items must be plain text; index 0 being Nearby
      // ties this check to the startup check that the target starts at index 0.
-     Check(((Control)compareTarget).IsVisible && compareTarget.Items.Cast<string>().SequenceEqual(["Nearby frame","Best frame"]) && ((ComboBox)compareTarget).SelectedIndex==0 && comparison.Caption=="Nearby",
+     Check(compareTarget.IsVisible && compareTarget.Items.Cast<string>().SequenceEqual(["Nearby frame","Best frame"]) && compareTarget.SelectedIndex==0 && comparison.Caption=="Nearby",
        "comparison target offers Nearby and Best and defaults to Nearby");
      // Frames without a capture time sort as DateTime.MaxValue, so two undated frames measure zero
      // seconds apart; MinBy returns the first of equal distances.
      var nearby=project!.Frames.Where(f=>f.Session==selected!.Session && f!=selected).MinBy(f=>Math.Abs(((f.Timestamp??DateTime.MaxValue)-(selected!.Timestamp??DateTime.MaxValue)).TotalSeconds))!;
      Check(ReferenceEquals(comparison.Frame,nearby),"Nearby compares the exposure closest in capture time");
-     ((ComboBox)compareTarget).SelectedIndex=1; await WaitForPreviews(); await Task.Delay(150);
+     compareTarget.SelectedIndex=1; await WaitForPreviews(); await Task.Delay(150);
      var bestFrame=comparison.Frame;
      var candidates=project.Frames.Where(f=>f.Session==selected!.Session&&f.Effective==Verdict.Keep).ToArray();
      Check(bestFrame!=null && comparison.Caption=="Best",$"Best selects a comparison exposure ({candidates.Length} kept candidates)");
@@ -123,25 +123,25 @@ public sealed partial class MainWindow : Window
      // is never compared with itself.
      Select(bestFrame!); await WaitForPreviews();
      Check(comparison.Frame!=null && comparison.Frame!=selected && comparison.Caption=="Best","selecting the best exposure compares the next best instead of itself");
-     ((ToggleButton)compare).IsChecked=false; Check(!((Control)compareTarget).IsVisible,"comparison target hides with Compare");
-     ((ToggleButton)compare).IsChecked=true; Check(((ComboBox)compareTarget).SelectedIndex==1 && comparison.Caption=="Best","comparison target persists while toggling Compare in a session");
-     ((ComboBox)compareTarget).SelectedIndex=0; Select(visible[0]); await WaitForPreviews();
+     compare.IsChecked=false; Check(!compareTarget.IsVisible,"comparison target hides with Compare");
+     compare.IsChecked=true; Check(compareTarget.SelectedIndex==1 && comparison.Caption=="Best","comparison target persists while toggling Compare in a session");
+     compareTarget.SelectedIndex=0; Select(visible[0]); await WaitForPreviews();
      Check(comparison.Caption=="Nearby" && comparison.Frame!=null && comparison.Frame.Session==selected!.Session,"switching back restores the nearby comparison");
      Check(previewMode.Items.Cast<string>().SequenceEqual(["Frame view","Denoised"]),"preview dropdown contains only Frame view and Denoised");
      Check(preview.HasDenoised && comparison.HasDenoised && preview.Mode==PreviewMode.Denoised && comparison.Mode==preview.Mode,"Denoised applies to both comparison panes");
      Shot("denoised-comparison",144);
      double zoomDenoised=viewport.Zoom; Avalonia.Vector panDenoised=viewport.Pan;
-     ((ComboBox)previewMode).SelectedIndex=0; ((ComboBox)previewMode).SelectedIndex=1; await WaitForPreviews();
+     previewMode.SelectedIndex=0; previewMode.SelectedIndex=1; await WaitForPreviews();
      Check(viewport.Zoom==zoomDenoised && viewport.Pan==panDenoised,"switching Frame and Denoised retains shared zoom and pan");
      Select(visible[1]); await WaitForPreviews();
      Check(preview.HasDenoised && comparison.HasDenoised,"denoised mode survives exposure changes");
      // Frames are selected without waiting between them so that several denoise jobs overlap; the
      // next check expects only the latest selection to be shown.
      foreach(var frame in visible.Take(6)) Select(frame);
-     ((ComboBox)previewMode).SelectedIndex=0; ((ComboBox)previewMode).SelectedIndex=1; await WaitForPreviews();
+     previewMode.SelectedIndex=0; previewMode.SelectedIndex=1; await WaitForPreviews();
      Check(preview.HasDenoised && comparison.HasDenoised && preview.Frame==selected,"rapid exposure and mode changes cancel stale denoising and retain the latest preview");
      Select(visible[1]); await WaitForPreviews(); // The modeless star inspector below targets the now-active frame.
-     ((ComboBox)previewMode).SelectedIndex=0;
+     previewMode.SelectedIndex=0;
      Check(preview.Mode==PreviewMode.Frame && comparison.Mode==preview.Mode,"Frame view restores both original grayscale previews");
 
      // Without BAYERPAT in the header the source is a monochrome FITS image.
@@ -161,14 +161,14 @@ public sealed partial class MainWindow : Window
      var monoView=new ExposureView(); monoView.SetMode(PreviewMode.Denoised); monoView.Load(output,mono); await monoView.Loading;
      Check(monoView.HasImage && monoView.HasDenoised,"Denoised works with monochrome FITS sources");
      monoView.Dispose();
-     ((ComboBox)previewMode).SelectedIndex=1;
+     previewMode.SelectedIndex=1;
 
      // During processing: progress remains visible; the point-in-time memory statistic and timer provide
      // genuine feedback beside the status text without overlapping it.
      Busy(true); progress.Value=57; status.Text="Analyzing lights · 57 / 100 · "+selected!.Name; await Task.Delay(1100);
-     Check(((Control)memoryUsage).IsVisible && memoryTimer.IsEnabled && memoryUsage.Text.StartsWith("Memory: ") && memoryUsage.Text.EndsWith(" MB"),
+     Check(memoryUsage.IsVisible && memoryTimer.IsEnabled && memoryUsage.Text.StartsWith("Memory: ") && memoryUsage.Text.EndsWith(" MB"),
        "processing shows a live process memory statistic");
-     Check(!((InputElement)inspectElongation).IsEnabled,"star inspection is disabled during processing");
+     Check(!inspectElongation.IsEnabled,"star inspection is disabled during processing");
      var memoryPosition=memoryUsage.TranslatePoint(new Point(),this)!.Value;
      // The status text has to end left of the memory label, so a long filename must not push into
      // or overlap the statistic.
@@ -176,10 +176,10 @@ public sealed partial class MainWindow : Window
        "long processing filenames leave room for the memory statistic");
      Shot("processing",144);
      Busy(false);
-     Check(!((Control)memoryUsage).IsVisible && !memoryTimer.IsEnabled && memoryUsage.Text=="" && !((Control)progress).IsVisible,
+     Check(!memoryUsage.IsVisible && !memoryTimer.IsEnabled && memoryUsage.Text=="" && !progress.IsVisible,
        "finishing processing stops the timer and removes the memory statistic");
-     Check(((InputElement)inspectElongation).IsEnabled,"selected measured frame enables star inspection");
-     ((Interactive)inspectElongation).RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+     Check(inspectElongation.IsEnabled,"selected measured frame enables star inspection");
+     inspectElongation.RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
      var inspector=starInspector!;
      await inspector.Loading; await Task.Delay(150);
      Check(inspector.HasDetail && inspector.Crops.Count>0 && inspector.Crops.Any(c=>c.Shape!=null),
@@ -214,7 +214,7 @@ public sealed partial class MainWindow : Window
      }
      single.Close();
      // Closing the window while detection is still loading cancels cleanly and leaves no inspection active.
-     ((Interactive)inspectElongation).RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+     inspectElongation.RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
      // Close is called before awaiting Loading, so detection is still running; awaiting afterwards
      // confirms that the cancelled load completes without leaving detail behind.
      var cancelled=starInspector!; cancelled.Close(); await cancelled.Loading;
