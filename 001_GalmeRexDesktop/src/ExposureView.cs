@@ -291,7 +291,7 @@ public sealed class ExposureView : Control, IDisposable
 			c.DrawText(new($"{Caption} · {Frame?.Time}", System.Globalization.CultureInfo.CurrentCulture,
 				FlowDirection.LeftToRight, new Typeface("Inter"), 10, Palette.Muted), new(8, 7));
 		if (Spatial)
-			c.DrawText(new(overlayMask.Length == 960 ? "Pink: excess sky · Grid: stellar flux"
+			c.DrawText(new(overlayMask.Length == SkyModel.Count ? "Pink: excess sky · Grid: stellar flux"
 					: "Sky overlay unavailable · cached reference required",
 				System.Globalization.CultureInfo.CurrentCulture,
 				FlowDirection.LeftToRight, new Typeface("Inter"), 10, Palette.Muted)
@@ -329,8 +329,8 @@ public sealed class ExposureView : Control, IDisposable
 				return geometry;
 			}
 			using var overlayClip = c.PushClip(display);
-			if (overlayMask.Length == 960)
-				for (var index = 0; index < 24 * 40; index++)
+			if (overlayMask.Length == SkyModel.Count)
+				for (var index = 0; index < SkyModel.Count; index++)
 					if (overlayMask[index] != 0)
 					{
 						// Cells run row-major, 24 across and 40 down.

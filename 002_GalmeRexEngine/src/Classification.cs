@@ -26,7 +26,7 @@ public static class Classification
             // Spatial mode is chosen for the whole session when any frame carries a 960-cell sky
             // map or cloud mask. 960 cells is the 24×40 grid that the region indexing below
             // assumes.
-            bool spatial = session.Any(f => f.SkyMap.Length == 960 || f.CloudMask.Length == 960);
+            bool spatial = session.Any(f => f.SkyMap.Length == SkyModel.Count || f.CloudMask.Length == SkyModel.Count);
             if (!spatial)
             {
                 // Without spatial maps, the frame whose star count is closest to the session
@@ -116,7 +116,7 @@ public static class Classification
                     // by 40 rows: i/24 gives the row, /10 folds ten rows into one band (four
                     // bands), and i%24/8 splits the columns into thirds. For example, i=250 is row
                     // 10, column 10, so region 1*3+1=4, "Upper-middle center".
-                    for (int i=0;i<f.CloudMask.Length;i++) if (f.CloudMask[i]>0) regionCounts[i/24/10*3+i%24/8]++;
+                    for (int i=0;i<f.CloudMask.Length;i++) if (f.CloudMask[i]>0) regionCounts[i/SkyModel.Columns/10*3+i%SkyModel.Columns/8]++;
                     // On ties, the lowest-numbered region is reported.
                     int region=Array.IndexOf(regionCounts,regionCounts.Max());
                     f.Evidence.Add(new("Cloud structure", f.CloudCoverage, 0, f.CloudSignificance, $"Transient sky structure covers {f.CloudCoverage:P0} of the aligned overlap, strongest in {RegionName(region).ToLowerInvariant()}; largest connected area {cloudGateCoverage:P0}, residual {f.AdditionalMeasurements.GetValueOrDefault("Sky residual ADU"):0.0} ADU ({f.CloudSignificance:0.0} × reference scatter). Offset and smooth gradient removed; compared with {f.AdditionalMeasurements.GetValueOrDefault("Reference frames"):0} reference exposures."));

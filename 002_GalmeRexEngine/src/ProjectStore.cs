@@ -97,7 +97,7 @@ public static class ProjectStore
         for (var i = 0; i < count; i++) f.Stars.Add(new(reader.ReadDouble(), reader.ReadDouble(), reader.ReadDouble(), reader.ReadDouble(), reader.ReadDouble()));
         // The sky map is either absent or exactly 960 cells; any other length means the file does
         // not match this layout.
-        var mapCount = reader.ReadInt32(); if (mapCount is not (960 or 0)) return false;
+        var mapCount = reader.ReadInt32(); if (mapCount is not (SkyModel.Count or 0)) return false;
         f.SkyMap = new float[mapCount]; f.SkyNoise = new float[mapCount];
         for (var i = 0; i < mapCount; i++) f.SkyMap[i] = reader.ReadSingle();
         for (var i = 0; i < mapCount; i++) f.SkyNoise[i] = reader.ReadSingle();

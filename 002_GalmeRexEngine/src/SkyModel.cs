@@ -62,9 +62,8 @@ public static class SkyModel
         var align = f.Alignment; double aspect = (double)f.Height/f.Width;
         for (int i = 0; i < Count; i++)
         {
-            // Divisors 24 and 40 equal Columns and Rows, giving the normalized center of reference
-            // cell i.
-            double x = (i%Columns+.5)/24, y = (i/Columns+.5)/40;
+            // The normalized center of reference cell i.
+            double x = (i%Columns+.5)/Columns, y = (i/Columns+.5)/Rows;
             // The alignment acts as a rotation-and-scale pair plus offsets; y is scaled by aspect
             // so the rotation happens in square units, then divided back out for sourceY.
             double sourceX = align[0]*x - align[1]*y*aspect + align[2];
@@ -116,7 +115,7 @@ public static class SkyModel
     {
         // Coordinates are centered on zero, from -0.5 to 0.5, so the basis terms stay well
         // conditioned.
-        double x=(i%Columns+.5)/24-.5,y=(i/Columns+.5)/40-.5;
+        double x=(i%Columns+.5)/Columns-.5,y=(i/Columns+.5)/Rows-.5;
         return quadratic ? new[]{1,x,y,x*x,x*y,y*y} : new[]{1,x,y};
     }
 

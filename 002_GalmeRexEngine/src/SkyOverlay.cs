@@ -24,12 +24,12 @@ public static class SkyOverlay
             // Weights 0.15 for positive and 0.85 for negative residuals, divided by the absolute
             // residual, make this iteratively reweighted fit track a low quantile, so bright
             // excesses barely pull the plane up.
-            for(int i=0;i<SkyModel.Count;i++) if(double.IsFinite(values[i])) { var p=new[]{1.0,(i%24+.5)/SkyModel.Columns-.5,(i/24+.5)/SkyModel.Rows-.5}; double residual=values[i]-p[0]*coefficients[0]-p[1]*coefficients[1]-p[2]*coefficients[2]; double weight=(residual>=0?.15:.85)/Math.Max(noise,Math.Abs(residual));
+            for(int i=0;i<SkyModel.Count;i++) if(double.IsFinite(values[i])) { var p=new[]{1.0,(i%SkyModel.Columns+.5)/SkyModel.Columns-.5,(i/SkyModel.Columns+.5)/SkyModel.Rows-.5}; double residual=values[i]-p[0]*coefficients[0]-p[1]*coefficients[1]-p[2]*coefficients[2]; double weight=(residual>=0?.15:.85)/Math.Max(noise,Math.Abs(residual));
                 for(int r=0;r<3;r++){for(int c=0;c<3;c++)sums[r,c]+=weight*p[r]*p[c];sums[r,3]+=weight*p[r]*values[i];}}
             // Iteration stops once no coefficient moves by 0.01, or after 80 passes.
             var updated=SkyModel.Solve(sums); double change=updated.Zip(coefficients,(a,b)=>Math.Abs(a-b)).Max(); coefficients=updated; if(change<.01) break;
         }
-        return values.Select((v,i)=>v-coefficients[0]-coefficients[1]*((i%24+.5)/SkyModel.Columns-.5)-coefficients[2]*((i/24+.5)/SkyModel.Rows-.5)).ToArray();
+        return values.Select((v,i)=>v-coefficients[0]-coefficients[1]*((i%SkyModel.Columns+.5)/SkyModel.Columns-.5)-coefficients[2]*((i/SkyModel.Columns+.5)/SkyModel.Rows-.5)).ToArray();
     }
 
     /// <summary>Builds per-cell medians and robust scatters from the aligned backgrounds of the given frames.</summary>

@@ -8,7 +8,7 @@ public static class SpatialReference
         var done = 0;
         foreach (var g in frames.GroupBy(f => f.Session))
         {
-            var accepted = g.Where(f => f.Measured && f.Error == "" && f.SkyMap.Length == 960).OrderBy(f => f.Timestamp).ToArray();
+            var accepted = g.Where(f => f.Measured && f.Error == "" && f.SkyMap.Length == SkyModel.Count).OrderBy(f => f.Timestamp).ToArray();
             if (accepted.Length == 0) continue;
             // Only frames with at least 30 stars are kept, then the smoothest 40% by sky
             // roughness, never fewer than one. With 7 frames, 7*2/5 = 2.
@@ -30,7 +30,7 @@ public static class SpatialReference
                 var deviations = maps.Select(m => Amplitude(Difference(m, reference))).ToArray();
                 // Clean frames must match more than 45% of the stars and have more than 624 finite
                 // cells (65% of 960).
-                clean = Enumerable.Range(0, accepted.Length).Where(i => accepted[i].MatchFraction > 0.45 && maps[i].Count(double.IsFinite) > 960 * 0.65).OrderBy(i => deviations[i]).Take(Math.Max(1, accepted.Length * 2 / 5)).ToArray();
+                clean = Enumerable.Range(0, accepted.Length).Where(i => accepted[i].MatchFraction > 0.45 && maps[i].Count(double.IsFinite) > SkyModel.Count * 0.65).OrderBy(i => deviations[i]).Take(Math.Max(1, accepted.Length * 2 / 5)).ToArray();
                 if (clean.Length == 0) break;
                 reference = MedianMap(clean.Select(i => maps[i]).ToArray());
             }
@@ -91,10 +91,10 @@ public static class SpatialReference
             // noise 10 and residual 20 give 5/20 = 0.25, capped at 1.
             var stability = Math.Min(1, cleanFloorSource * .5 / Math.Max(cleanResidual, .1));
             var floor = Math.Max(.1, cleanFloorSource * .08);
-            var scatter = Enumerable.Range(0, 960).Select(j => Math.Max(floor, Robust.Mad(residuals.Select(m => m[j])))).ToArray();
+            var scatter = Enumerable.Range(0, SkyModel.Count).Select(j => Math.Max(floor, Robust.Mad(residuals.Select(m => m[j])))).ToArray();
             var excessReference = SkyOverlay.CreateReference(clean.Select(i => accepted[i]), ct);
             var textures = maps.Select(m => SkyModel.Smooth(SkyModel.Detrend(m.Select((v, j) => v - reference[j]).ToArray(), true))).ToArray();
-            var textureScatter = Enumerable.Range(0, 960).Select(j => Robust.Mad(clean.Select(i => textures[i][j]))).ToArray();
+            var textureScatter = Enumerable.Range(0, SkyModel.Count).Select(j => Robust.Mad(clean.Select(i => textures[i][j]))).ToArray();
             // The texture floor is the largest of a tiny noise fraction, 1e-6, and half the
             // typical per-cell texture scatter. This keeps near-zero cells from producing huge
             // significance.
@@ -111,8 +111,8 @@ public static class SpatialReference
                 f.ExcessSkyMask = excessReference?.Measure(f) ?? Array.Empty<byte>();
                 var positiveState = f.ExcessSkyMask.Select(v => v >= 128).ToArray();
                 // Coverage is 0 when the excess mask is not a full 960-cell map.
-                f.AdditionalMeasurements["Cloud positive coverage"] = positiveState.Length == 960 ? (double)positiveState.Count(v => v) / Math.Max(valid, 1) : 0;
-                f.AdditionalMeasurements["Cloud positive connected coverage"] = positiveState.Length == 960 ? (double)SkyModel.LargestComponent(positiveState) / Math.Max(valid, 1) : 0;
+                f.AdditionalMeasurements["Cloud positive coverage"] = positiveState.Length == SkyModel.Count ? (double)positiveState.Count(v => v) / Math.Max(valid, 1) : 0;
+                f.AdditionalMeasurements["Cloud positive connected coverage"] = positiveState.Length == SkyModel.Count ? (double)SkyModel.LargestComponent(positiveState) / Math.Max(valid, 1) : 0;
                 MeasureCloudApertures(f, anchor, accepted, clean, normal, positiveState, "Cloud aperture");
                 var textureSignificance = textures[k].Select((v, j) => v / Math.Max(textureFloor, textureScatter[j])).ToArray();
                 var texture = textureSignificance.Select(v => v > 4).ToArray();
@@ -128,7 +128,7 @@ public static class SpatialReference
                 f.CloudSignificance = Robust.Quantile(significance, .95);
                 // For example, stability 0.8, 10 clean frames and 480 valid cells give 0.8 * 0.5 *
                 // 0.5 = 0.2.
-                f.ReferenceConfidence = stability * Math.Min(1, clean.Length / 20.0) * valid / 960.0;
+                f.ReferenceConfidence = stability * Math.Min(1, clean.Length / 20.0) * valid / SkyModel.Count;
                 f.AdditionalMeasurements["Cloud connected coverage"] = (double)SkyModel.LargestComponent(cloud) / Math.Max(valid, 1);
                 f.AdditionalMeasurements["Sky residual ADU"] = Amplitude(difference);
                 f.AdditionalMeasurements["Reference frames"] = clean.Length;
@@ -149,7 +149,7 @@ public static class SpatialReference
     {
         // A star's cell in the 960-cell map is row*24 + column on a 40 x 24 grid. For example X =
         // 0.5, Y = 0.25 gives row 10, column 12, cell 252.
-        var indices = Enumerable.Range(0, normal.Length).Where(j => positive.Length == 960 && positive[Math.Clamp((int)(anchor.Stars[j].Y * 40), 0, 39) * 24 + Math.Clamp((int)(anchor.Stars[j].X * 24), 0, 23)] && normal[j] * anchor.Exposure >= 30 * anchor.Noise && frame.ForcedFlux.Length == normal.Length && double.IsFinite(frame.ForcedFlux[j])).ToArray();
+        var indices = Enumerable.Range(0, normal.Length).Where(j => positive.Length == SkyModel.Count && positive[Math.Clamp((int)(anchor.Stars[j].Y * SkyModel.Rows), 0, SkyModel.Rows - 1) * SkyModel.Columns + Math.Clamp((int)(anchor.Stars[j].X * SkyModel.Columns), 0, SkyModel.Columns - 1)] && normal[j] * anchor.Exposure >= 30 * anchor.Noise && frame.ForcedFlux.Length == normal.Length && double.IsFinite(frame.ForcedFlux[j])).ToArray();
         frame.AdditionalMeasurements[name + " samples"] = indices.Length;
         frame.AdditionalMeasurements[name + " regions"] = indices.Select(j => Math.Clamp((int)(anchor.Stars[j].Y * 4), 0, 3) * 3 + Math.Clamp((int)(anchor.Stars[j].X * 3), 0, 2)).Distinct().Count();
         frame.AdditionalMeasurements[name + " flux ratio"] = 0;
@@ -166,7 +166,7 @@ public static class SpatialReference
             var star = anchor.Stars[j];
             var alignment = frame.Alignment;
             var aspect = (double)anchor.Height / anchor.Width;
-            if (frame.SkyNoise.Length != 960 || alignment.Length != 4) return frame.Noise;
+            if (frame.SkyNoise.Length != SkyModel.Count || alignment.Length != 4) return frame.Noise;
             // Applies the frame's four-term rotation, scale and shift in aspect-corrected
             // coordinates, so x and y both stay in the anchor's 0..1 frame space.
             var x = alignment[0] * star.X - alignment[1] * star.Y * aspect + alignment[2];
@@ -191,7 +191,7 @@ public static class SpatialReference
     /// </summary>
     static void MeasureDifferentialApertures(Frame frame, Frame anchor, Frame[] frames, int[] clean, double[] normal, bool[] inside, bool[] outside)
     {
-        int[] IndicesFor(bool[] mask) => Enumerable.Range(0, normal.Length).Where(j => mask[Math.Clamp((int)(anchor.Stars[j].Y * 40), 0, 39) * 24 + Math.Clamp((int)(anchor.Stars[j].X * 24), 0, 23)] && normal[j] * anchor.Exposure >= 30 * anchor.Noise && frame.ForcedFlux.Length == normal.Length && double.IsFinite(frame.ForcedFlux[j])).ToArray();
+        int[] IndicesFor(bool[] mask) => Enumerable.Range(0, normal.Length).Where(j => mask[Math.Clamp((int)(anchor.Stars[j].Y * SkyModel.Rows), 0, SkyModel.Rows - 1) * SkyModel.Columns + Math.Clamp((int)(anchor.Stars[j].X * SkyModel.Columns), 0, SkyModel.Columns - 1)] && normal[j] * anchor.Exposure >= 30 * anchor.Noise && frame.ForcedFlux.Length == normal.Length && double.IsFinite(frame.ForcedFlux[j])).ToArray();
         var inner = IndicesFor(inside); var outer = IndicesFor(outside);
         frame.AdditionalMeasurements["Cloud texture differential samples"] = Math.Min(inner.Length, outer.Length);
         frame.AdditionalMeasurements["Cloud texture differential flux ratio"] = 0;
@@ -224,5 +224,5 @@ public static class SpatialReference
     /// A cell is NaN only when every map is NaN there. Otherwise the median takes the values
     /// available.
     /// </summary>
-    static double[] MedianMap(double[][] maps) => Enumerable.Range(0, 960).Select(j => maps.Any(m => double.IsFinite(m[j])) ? Robust.Median(maps.Select(m => m[j])) : double.NaN).ToArray();
+    static double[] MedianMap(double[][] maps) => Enumerable.Range(0, SkyModel.Count).Select(j => maps.Any(m => double.IsFinite(m[j])) ? Robust.Median(maps.Select(m => m[j])) : double.NaN).ToArray();
 }
