@@ -13,9 +13,9 @@ static class UpdateDiagnostics
         {
             // Only the exact hosted feed address is used as a remote source; any other value is
             // treated as a local path and made absolute.
-            string feed = args[1] == "https://git.example/owner/GalmeRex" ? args[1] : Path.GetFullPath(args[1]);
+            string feed = args[1] == ReleaseUpdateBackend.Repository ? args[1] : Path.GetFullPath(args[1]);
             var options = new UpdateOptions { ExplicitChannel = OperatingSystem.IsWindows() ? "win-x64" : "linux-x64" };
-            var manager = feed == "https://git.example/owner/GalmeRex"
+            var manager = feed == ReleaseUpdateBackend.Repository
                 ? new UpdateManager(new GiteaSource(feed, null, false), options)
                 : new UpdateManager(feed, options);
             // An uninstalled run cannot check or stage updates, so this fails early and the

@@ -9,7 +9,7 @@ public static class ProjectStore
     /// Catalogs and project metadata carry this string; any change makes every cached catalog stale
     /// and forces all frames to be reanalyzed.
     /// </summary>
-    internal const string CacheVersion = "0.2.3-spatial-reference-4";
+    internal const string CacheVersion = Project.EngineVersion;
     static readonly JsonSerializerOptions Options = new()
     { WriteIndented = false, Converters = { new JsonStringEnumConverter() } };
 
