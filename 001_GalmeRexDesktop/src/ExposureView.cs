@@ -195,9 +195,8 @@ public sealed class ExposureView : Control, IDisposable
 		InvalidateVisual();
 		if (mode == PreviewMode.Denoised && !denoiseAttempted && request is { } r)
 		{
-			var previous = Loading;
 			// Chained after the current load so denoising only starts once frameDisplay exists.
-			Loading = LoadDenoisedAfter(previous, r.Token);
+			Loading = LoadDenoisedAfter(Loading, r.Token);
 		}
 	}
 	private async Task LoadDenoisedAfter(Task previous, CancellationToken token)
@@ -307,9 +306,8 @@ public sealed class ExposureView : Control, IDisposable
 		var width = display.Width;
 		var height = display.Height;
 		c.DrawImage(bitmap, source, display);
-		if (Spatial && Frame is { Alignment.Length: 4 } alignedFrame)
+		if (Spatial && Frame is { Alignment.Length: 4 } frame)
 		{
-			var frame = alignedFrame;
 			var aspect = (double)frame.Height / frame.Width;
 			var matrix = frame.Alignment;
 			// Alignment is [a, b, tx, ty]: a rotation/scale with translation on normalised
