@@ -147,10 +147,10 @@ public sealed partial class MainWindow:Window{
   filterRow.Children.Add(sort);
   Grid.SetRow(filterRow,1);table.Children.Add(filterRow);
   // Column widths match the FrameRow layout, so the headers line up over the rows.
-  Grid header1=new(){ColumnDefinitions=new("*,61,48,44"),Margin=new(14,8,14,8)};int i=0;
+  Grid columnHeaders=new(){ColumnDefinitions=new("*,61,48,44"),Margin=new(14,8,14,8)};int i=0;
   // Only the numeric columns, Stars and FWHM (i of 2 and above), are right-aligned.
-  foreach(var h in new[]{"Time (UTC)","Decision","Stars","FWHM"}){var label=Palette.Label(h,10,Palette.Muted);if(i>1)label.HorizontalAlignment=HorizontalAlignment.Right;Grid.SetColumn(label,i++);header1.Children.Add(label);}
-  Grid.SetRow(header1,2);table.Children.Add(header1);
+  foreach(var h in new[]{"Time (UTC)","Decision","Stars","FWHM"}){var label=Palette.Label(h,10,Palette.Muted);if(i>1)label.HorizontalAlignment=HorizontalAlignment.Right;Grid.SetColumn(label,i++);columnHeaders.Children.Add(label);}
+  Grid.SetRow(columnHeaders,2);table.Children.Add(columnHeaders);
   frames.Background=Brushes.Transparent;frames.Padding=new(0);
   frames.ItemTemplate=new FuncDataTemplate<Frame>((f,_)=>f==null?new Border():FrameRow(f),false);
   // Selection changes made during a refresh are ignored. Select then runs only for changes made by
@@ -235,14 +235,14 @@ public sealed partial class MainWindow:Window{
 
   root.Children.Add(main);
   Grid footer=new(){RowDefinitions=new("Auto,Auto"),Margin=new(20,7,20,7)};
-  footer.Children.Add(progress);Grid status1=new(){ColumnDefinitions=new("*,Auto,Auto")};
+  footer.Children.Add(progress);Grid statusRow=new(){ColumnDefinitions=new("*,Auto,Auto")};
   status.TextTrimming=TextTrimming.CharacterEllipsis;status.VerticalAlignment=VerticalAlignment.Center;
-  status1.Children.Add(status);
+  statusRow.Children.Add(status);
   memoryUsage.IsVisible=false;memoryUsage.Margin=new(14,0,14,0);
   memoryUsage.VerticalAlignment=VerticalAlignment.Center;
   ToolTip.SetTip(memoryUsage,"GalmeRex process RAM currently resident in physical memory");
-  Grid.SetColumn(memoryUsage,1);status1.Children.Add(memoryUsage);
-  stop.IsVisible=false;Grid.SetColumn(stop,2);status1.Children.Add(stop);Grid.SetRow(status1,1);footer.Children.Add(status1);
+  Grid.SetColumn(memoryUsage,1);statusRow.Children.Add(memoryUsage);
+  stop.IsVisible=false;Grid.SetColumn(stop,2);statusRow.Children.Add(stop);Grid.SetRow(statusRow,1);footer.Children.Add(statusRow);
   Grid.SetRow(footer,3);root.Children.Add(footer);Content=root;
   memoryTimer.Tick+=(_,_)=>UpdateMemoryUsage();
 

@@ -51,7 +51,7 @@ public static class Classification
                 // Rejection is allowed only with at least 20 measured frames and 12 clear
                 // neighbours. Anything less drops the frame to Review through the verdict below.
                 bool reliable = session.Length>=20 && local.Length>=12 && f.Timestamp is not null && (!spatial || f.ReferenceConfidence>.6);
-                double S(string name, Func<Frame,double> get, bool low, double floor)
+                double Score(string name, Func<Frame,double> get, bool low, double floor)
                 {
                     // Nonpositive and non-finite values are excluded from the baseline. A zero
                     // baseline returns a score of 0, so a metric that was never measured cannot
@@ -69,14 +69,14 @@ public static class Classification
                 // The divisor is clamped at 1e-5, which keeps the ratio finite when a baseline is
                 // zero or missing.
                 double Ratio(string key,double value)=>value/Math.Max(f.Baselines.GetValueOrDefault(key),1e-5);
-                double M(string key)=>f.AdditionalMeasurements.GetValueOrDefault(key);
-                double starDrop = S("Star count", x=>x.StarCount, true, .10);
-                double stellarFlux = S("Stellar flux", x=>x.Transparency, true, .06);
-                double fwhm = S("FWHM", x=>x.Fwhm, false, .08);
-                double elongation = S("Ellipticity", x=>x.Ellipticity, false, .15);
-                double background = S("Background", x=>x.Background, false, .06);
-                double noise = S("Noise", x=>x.Noise, false, .08);
-                double backgroundVariation = S("Background variation", x=>x.BackgroundVariation, false, .20);
+                double Measurement(string key)=>f.AdditionalMeasurements.GetValueOrDefault(key);
+                double starDrop = Score("Star count", x=>x.StarCount, true, .10);
+                double stellarFlux = Score("Stellar flux", x=>x.Transparency, true, .06);
+                double fwhm = Score("FWHM", x=>x.Fwhm, false, .08);
+                double elongation = Score("Ellipticity", x=>x.Ellipticity, false, .15);
+                double background = Score("Background", x=>x.Background, false, .06);
+                double noise = Score("Noise", x=>x.Noise, false, .08);
+                double backgroundVariation = Score("Background variation", x=>x.BackgroundVariation, false, .20);
                 double starRatio = Ratio("Star count", f.StarCount), fluxRatio = Ratio("Stellar flux", f.Transparency), fwhmRatio=Ratio("FWHM", f.Fwhm);
                 double cloudGateCoverage = f.AdditionalMeasurements.GetValueOrDefault("Cloud connected coverage");
                 bool intensiveCloud = spatial && f.CloudSignificance>=25 && f.CloudCoverage>=.08 && cloudGateCoverage>=.035;
@@ -135,7 +135,7 @@ public static class Classification
                 if (elongatedFrame) f.Evidence.Add(new("Ellipticity", f.Ellipticity, f.Baselines["Ellipticity"], elongation, $"Substantial stellar elongation ({f.Ellipticity:0.00} vs {f.Baselines["Ellipticity"]:0.00})"));
                 // This is the opposite test: the change is at least 0.10 even at the lower 3-sigma
                 // bound. It can hold only if line 93 did not clear elongatedFrame.
-                bool stableStarShapes = elongatedFrame && M("Matched shape samples")>=50 && M("Matched shape reference frames")>=12 && M("Matched shape uncertainty")>0 && M("Matched shape uncertainty")<=.025 && M("Matched shape change")-3*M("Matched shape uncertainty")>=.10;
+                bool stableStarShapes = elongatedFrame && Measurement("Matched shape samples")>=50 && Measurement("Matched shape reference frames")>=12 && Measurement("Matched shape uncertainty")>0 && Measurement("Matched shape uncertainty")<=.025 && Measurement("Matched shape change")-3*Measurement("Matched shape uncertainty")>=.10;
                 if (stableStarShapes) f.Evidence.Add(new("Matched stellar shape", f.AdditionalMeasurements["Matched shape change"],0,f.AdditionalMeasurements["Matched shape change"]/f.AdditionalMeasurements["Matched shape uncertainty"],$"The same {f.AdditionalMeasurements["Matched shape samples"]:0} reference stars are {f.AdditionalMeasurements["Matched shape change"]:0.00} more elongated than in nearby clear frames (±{f.AdditionalMeasurements["Matched shape uncertainty"]:0.000}); a roundness outlier that stacking filters discard"));
                 // A blur-based tracking call needs FWHM above 1.65× the baseline together with
                 // both shape flags.
@@ -147,14 +147,14 @@ public static class Classification
                 bool lowSurvival = f.MatchFraction < .35;
                 // Spatial sessions require verified alignment and at least 20 forced-flux samples.
                 // Other sessions fall back on star survival.
-                bool uncertain = (spatial ? f.AdditionalMeasurements.GetValueOrDefault("Alignment verified") <= 0 : lowSurvival) || f.Transparency <= 0 || f.Fwhm <= 0 || (spatial && M("Forced flux samples")<20);
+                bool uncertain = (spatial ? f.AdditionalMeasurements.GetValueOrDefault("Alignment verified") <= 0 : lowSurvival) || f.Transparency <= 0 || f.Fwhm <= 0 || (spatial && Measurement("Forced flux samples")<20);
                 bool skyNoise = background>5 && noise>4 && Ratio("Background", f.Background)>1.4;
                 if (skyNoise) f.Evidence.Add(new("Sky noise", f.Noise, f.Baselines["Noise"], noise, "Background and sky noise are substantially above the clear-frame baseline"));
                 bool degraded = cloud || transparencyDrop || regionalFading || elongated || elongatedFrame || skyNoise || lostStars || lowSurvival;
-                bool cloudTexture = degraded && spatial && M("Cloud texture significance")>=10 && M("Cloud texture connected coverage")>=.05 && M("Cloud texture differential samples")>=20 && M("Cloud texture differential flux ratio")>0
-                    && ((M("Cloud texture differential flux ratio")<=.98 && M("Cloud texture differential flux deviation")>=2.5)
-                        || (cloud && M("Cloud texture significance")>=20 && M("Cloud texture differential flux ratio")<=.985 && M("Cloud texture differential flux deviation")>=1.5 && M("Cloud aperture samples")>=20 && M("Cloud aperture regions")>=2 && M("Cloud aperture flux ratio")>0 && M("Cloud aperture flux ratio")<=.93 && M("Cloud aperture flux deviation")>=2.5));
-                if (cloudTexture) f.Evidence.Add(new("Cloud texture", M("Cloud texture differential flux ratio"), 1.0, M("Cloud texture differential flux deviation"), $"Thin cloud texture covers {M("Cloud texture coverage"):P0} of the aligned overlap (largest connected area {M("Cloud texture connected coverage"):P0}, {M("Cloud texture significance"):0.0} × clear-frame scatter); stars beneath it are {1-M("Cloud texture differential flux ratio"):P1} fainter relative to clear parts of the same exposure ({M("Cloud texture differential flux deviation"):0.0} × nearby clear-frame scatter, {M("Cloud texture differential samples"):0} apertures)"));
+                bool cloudTexture = degraded && spatial && Measurement("Cloud texture significance")>=10 && Measurement("Cloud texture connected coverage")>=.05 && Measurement("Cloud texture differential samples")>=20 && Measurement("Cloud texture differential flux ratio")>0
+                    && ((Measurement("Cloud texture differential flux ratio")<=.98 && Measurement("Cloud texture differential flux deviation")>=2.5)
+                        || (cloud && Measurement("Cloud texture significance")>=20 && Measurement("Cloud texture differential flux ratio")<=.985 && Measurement("Cloud texture differential flux deviation")>=1.5 && Measurement("Cloud aperture samples")>=20 && Measurement("Cloud aperture regions")>=2 && Measurement("Cloud aperture flux ratio")>0 && Measurement("Cloud aperture flux ratio")<=.93 && Measurement("Cloud aperture flux deviation")>=2.5));
+                if (cloudTexture) f.Evidence.Add(new("Cloud texture", Measurement("Cloud texture differential flux ratio"), 1.0, Measurement("Cloud texture differential flux deviation"), $"Thin cloud texture covers {Measurement("Cloud texture coverage"):P0} of the aligned overlap (largest connected area {Measurement("Cloud texture connected coverage"):P0}, {Measurement("Cloud texture significance"):0.0} × clear-frame scatter); stars beneath it are {1-Measurement("Cloud texture differential flux ratio"):P1} fainter relative to clear parts of the same exposure ({Measurement("Cloud texture differential flux deviation"):0.0} × nearby clear-frame scatter, {Measurement("Cloud texture differential samples"):0} apertures)"));
                 cause |= cloudTexture;
                 // Rejected requires reliability, and for any cause other than disappearance it
                 // also requires certain measurements. Any doubt, degradation or metadata warning

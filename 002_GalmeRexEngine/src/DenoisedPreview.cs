@@ -19,14 +19,14 @@ public static class DenoisedPreview
         ct.ThrowIfCancellationRequested();
         int width = plane.Width, height = plane.Height, count = plane.Pixels.Length;
         float[] input = plane.Pixels;
-        List<double> twice = [];
+        List<double> differences = [];
         for (int y = 0; y < height; y++)
             for (int x = 0; x < width - 1; x++)
-                twice.Add(Math.Abs((double)input[y * width + x] -
+                differences.Add(Math.Abs((double)input[y * width + x] -
                                    input[y * width + x + 1]));
         // 0.953872 is the median of |a-b| for two independent unit Gaussians (sqrt(2)*0.6745), so
         // dividing gives sigma per pixel; an all-equal row set yields zero and skips denoising.
-        float sigma = (float)(Robust.Median(twice) / 0.953872);
+        float sigma = (float)(Robust.Median(differences) / 0.953872);
         float h2 = sigma * sigma, h2Scaled = 0.64f * h2;
         // A zero, infinite or NaN noise estimate would make the weight exponent undefined, so the
         // plane is returned as an unchanged copy.

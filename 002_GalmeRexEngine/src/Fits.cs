@@ -56,11 +56,11 @@ public static class Fits
         var info = new FileInfo(path);
         using FileStream stream = File.OpenRead(path);
         var (h, _) = ReadHeader(stream);
-        static string S(Dictionary<string, string> h, string k,
+        static string Text(Dictionary<string, string> h, string k,
                         string fallback = "") =>
             h.GetValueOrDefault(k, fallback);
         DateTime? time = DateTime.TryParse(
-            S(h, "DATE-OBS"), CultureInfo.InvariantCulture,
+            Text(h, "DATE-OBS"), CultureInfo.InvariantCulture,
             DateTimeStyles.AssumeUniversal |
             DateTimeStyles.AdjustToUniversal, out DateTime d) ? d : null;
         var f = new Frame
@@ -70,10 +70,10 @@ public static class Fits
                 Encoding.UTF8.GetBytes(info.FullName)))[..24],
             Length = info.Length,
             Modified = info.LastWriteTimeUtc.Ticks,
-            Target = S(h, "OBJECT", info.Directory?.Name ?? "Unknown"),
-            Instrument = S(h, "CREATOR", S(h, "INSTRUME")),
-            Filter = S(h, "FILTER"), Gain = S(h, "GAIN"),
-            Bayer = S(h, "BAYERPAT"), Timestamp = time,
+            Target = Text(h, "OBJECT", info.Directory?.Name ?? "Unknown"),
+            Instrument = Text(h, "CREATOR", Text(h, "INSTRUME")),
+            Filter = Text(h, "FILTER"), Gain = Text(h, "GAIN"),
+            Bayer = Text(h, "BAYERPAT"), Timestamp = time,
             Exposure = Number(h, "EXPTIME",
                               Number(h, "EXPOSURE")),
             Width = (int)Number(h, "NAXIS1"),
@@ -82,7 +82,7 @@ public static class Fits
         };
         // A missing IMAGETYP counts as a light; any value containing "light", ignoring case,
         // passes.
-        if (!S(h, "IMAGETYP", "Light").Contains(
+        if (!Text(h, "IMAGETYP", "Light").Contains(
                 "Light", StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException("Not a light frame");
         if (time is null) f.Warning =

@@ -361,9 +361,9 @@ public sealed class StellarDetector : IFrameDetector
                     gross += v;
                     // Subtracting the region noise from each pixel weight keeps faint wings from
                     // inflating the second moments.
-                    var area_value = Math.Max(0, v - info.Noise);
-                    area += area_value; sx += dx * area_value; sy += dy * area_value;
-                    xx += dx * dx * area_value; yy += dy * dy * area_value; xy += dx * dy * area_value;
+                    var weight = Math.Max(0, v - info.Noise);
+                    area += weight; sx += dx * weight; sy += dy * weight;
+                    xx += dx * dx * weight; yy += dy * dy * weight; xy += dx * dy * weight;
                 }
                 // Saturated centres and faint or weightless detections are rejected.
                 if (area <= 0 || gross < 12 * localNoise || p[index] >= 64000)
