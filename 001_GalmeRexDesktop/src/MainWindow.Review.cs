@@ -46,7 +46,7 @@ public sealed partial class MainWindow : Window
         Assert(ReferenceEquals(preview.Parent, previewPanel), "switching 40 exposures retains preview parent");
         compare.IsChecked = true; spatial.IsChecked = true; Select(visible[0]); Select(visible[1]);
         Assert(ReferenceEquals(comparison.Parent, comparisonBorder), "comparison can switch exposures repeatedly");
-        // Defining decision: one exposure, no note editor, manual and automatic override work.
+        // One exposure, no note editor: manual and automatic overrides work.
         var reviewed = visible[1]; selected = reviewed; reviewed.Note = "Existing label";
         await Override(Verdict.Reject, advance: false);
         Assert(reviewed.Override == Verdict.Reject, "manual override updates verdict");
@@ -63,7 +63,7 @@ public sealed partial class MainWindow : Window
         Assert(chart.Metric.Name == "Background", "graph metric switching");
         await WaitForPreviews();
         Assert(preview.HasImage, "latest preview loads after rapid exposure switching");
-        // The defining visual produces a processed preview while an adjustable
+        // The denoised view produces a processed preview while an adjustable
         // display stretch remains available and never mutates classifications.
         previewMode.SelectedIndex = 1; displayStretch.Value = .26;
         await WaitForPreviews();

@@ -3,7 +3,6 @@ using Avalonia.Media;
 using GalmeRex.Engine;
 using System;
 using Avalonia.Controls;
-using Avalonia.Media;
 using Avalonia.Layout;
 
 namespace GalmeRex.Desktop;

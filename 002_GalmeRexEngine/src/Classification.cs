@@ -134,7 +134,7 @@ public static class Classification
                 if (elongated) f.Evidence.Add(new("FWHM", f.Fwhm, f.Baselines["FWHM"], fwhm, $"Stellar width {fwhmRatio:0.00} × clear-frame baseline"));
                 if (elongatedFrame) f.Evidence.Add(new("Ellipticity", f.Ellipticity, f.Baselines["Ellipticity"], elongation, $"Substantial stellar elongation ({f.Ellipticity:0.00} vs {f.Baselines["Ellipticity"]:0.00})"));
                 // This is the opposite test: the change is at least 0.10 even at the lower 3-sigma
-                // bound. It can hold only if line 93 did not clear elongatedFrame.
+                // bound. It can hold only if the matched-shape check above left elongatedFrame set.
                 bool stableStarShapes = elongatedFrame && Measurement("Matched shape samples")>=50 && Measurement("Matched shape reference frames")>=12 && Measurement("Matched shape uncertainty")>0 && Measurement("Matched shape uncertainty")<=.025 && Measurement("Matched shape change")-3*Measurement("Matched shape uncertainty")>=.10;
                 if (stableStarShapes) f.Evidence.Add(new("Matched stellar shape", f.AdditionalMeasurements["Matched shape change"],0,f.AdditionalMeasurements["Matched shape change"]/f.AdditionalMeasurements["Matched shape uncertainty"],$"The same {f.AdditionalMeasurements["Matched shape samples"]:0} reference stars are {f.AdditionalMeasurements["Matched shape change"]:0.00} more elongated than in nearby clear frames (±{f.AdditionalMeasurements["Matched shape uncertainty"]:0.000}); a roundness outlier that stacking filters discard"));
                 // A blur-based tracking call needs FWHM above 1.65× the baseline together with
