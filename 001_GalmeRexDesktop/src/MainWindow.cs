@@ -28,37 +28,37 @@ public sealed partial class MainWindow : Window
     /// Allows one save at a time; a second save waits here instead of writing the project file
     /// alongside the first.
     /// </summary>
-    readonly SemaphoreSlim saveGate = new(1, 1);
-    readonly ComboBox sessions = new() { Width = 292 };
-    readonly ListBox frames = new() { Width = 292 };
+    readonly SemaphoreSlim saveGate;
+    readonly ComboBox sessions;
+    readonly ListBox frames;
     readonly ComboBox filter, sort, metric;
-    readonly QualityChart chart = new();
-    readonly PreviewViewport viewport = new();
-    readonly ExposureView preview = new();
-    readonly ExposureView comparison = new();
-    readonly Button resetView = new() { Content = "Fit", IsEnabled = false };
-    readonly Button inspectElongation = new() { Content = "Target", IsEnabled = false };
+    readonly QualityChart chart;
+    readonly PreviewViewport viewport;
+    readonly ExposureView preview;
+    readonly ExposureView comparison;
+    readonly Button resetView;
+    readonly Button inspectElongation;
     /// <summary>
-    /// Memory use is polled every 1.5 seconds rather than on each change.
+    /// Memory use is polled every second rather than on each change.
     /// </summary>
-    readonly DispatcherTimer memoryTimer = new() { Interval = TimeSpan.FromSeconds(1.5) };
+    readonly DispatcherTimer memoryTimer;
     StarInspector? starInspector;
-    readonly Border previewPanel = new() { ClipToBounds = true };
+    readonly Border previewPanel;
     readonly Border comparisonBorder;
     readonly Border previewControls;
     readonly ComboBox previewMode;
     /// <summary>
-    /// Stretch is a signed offset around zero; the starting value of .25 brightens slightly, and
-    /// the range stays within ±1.5.
+    /// Stretch is the preview brightness that the sky background is mapped to, from .08 to .4; it
+    /// starts at .18.
     /// </summary>
-    readonly Slider displayStretch = new() { Minimum = -1.5, Maximum = 1.5, Value = .25, Width = 118 };
-    readonly StackPanel inspector = new();
-    readonly Grid previewWorkspace = new();
+    readonly Slider displayStretch;
+    readonly StackPanel inspector;
+    readonly Grid previewWorkspace;
     readonly Border details;
     readonly TextBlock queueTitle, position, stretchValue, exposureName, exposureStatus, title, subtitle, status, memoryUsage,
         keep, review, reject, integration, keepTime, reviewTime, rejectTime, totalTime;
-    readonly ProgressBar progress = new() { Height = 4 };
-    readonly Button analyze = new() { Content = "Analyze queue", Width = 110 }, export = new() { Content = "Export", Width = 76 }, stop = new() { Content = "Stop", Width = 66 };
+    readonly ProgressBar progress;
+    readonly Button analyze, export, stop;
     readonly CheckBox spatial, compare;
     readonly ComboBox compareTarget;
     Frame? selected; List<Frame>? visible;
@@ -66,9 +66,9 @@ public sealed partial class MainWindow : Window
     /// Each entry records a frame with the verdict, note and review time it had before a change, so
     /// undo can restore all three together.
     /// </summary>
-    readonly Stack<(Frame Frame, Verdict? Override, string? Note, DateTime? ReviewedAt)> undo = new();
+    readonly Stack<(Frame Frame, Verdict? Override, string? Note, DateTime? ReviewedAt)> undo;
     readonly AppUpdates updates;
-    readonly Button settingsButton = new() { Content = "Settings", Width = 76 };
-    readonly DispatcherTimer updateTimer = new() { Interval = TimeSpan.FromSeconds(2) };
+    readonly Button settingsButton;
+    readonly DispatcherTimer updateTimer;
     SettingsWindow? settingsWindow;
 }
