@@ -6,7 +6,7 @@
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 releases=$(realpath "${1:?usage: stubs/serve-releases.sh RELEASES_DIR}")
-host=$(grep -oP 'Repository = "https://\K[^/"]+' "$here/../001_GalmeRexDesktop/src/ReleaseUpdateBackend.cs")
+host=$(grep -oP 'Repository = "https://\K[^/"]+' "$here/../GalmeRex.Desktop/src/ReleaseUpdateBackend.cs")
 state=/var/lib/galmerex-release-server
 mkdir -p "$state"
 grep -qE "[[:space:]]$host\$" /etc/hosts || echo "127.0.0.1 $host" >> /etc/hosts

@@ -7,7 +7,7 @@ static class Desktop
 {
     public static readonly string Root = FindRoot();
     static readonly string Configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
-    public static readonly string Build = Path.Combine(Root, "001_GalmeRexDesktop", "bin", Configuration, "net10.0");
+    public static readonly string Build = Path.Combine(Root, "GalmeRex.Desktop", "bin", Configuration, "net10.0");
 
     static string FindRoot()
     {
