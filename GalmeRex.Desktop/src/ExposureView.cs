@@ -346,7 +346,7 @@ public sealed class ExposureView : Control, IDisposable
 				// With no baseline the ratio is 1, so the region is drawn as kept.
 				var ratio = baseline > 0 ? frame.RegionFlux[i] / baseline : 1;
 				// Under five confident stars means no evidence either way.
-				var brush = frame.RegionMatches[i] < 5 ? (IBrush)Palette.Muted
+				var brush = frame.RegionMatches[i] < 5 ? Palette.Muted
 					: ratio < .65 ? Palette.Reject : Palette.Keep;
 				// Twelve regions form a 3×4 grid, indexed row-major.
 				c.DrawGeometry(null, new Pen(brush, .7), Cell(i % 3 / 3.0, i / 3 / 4.0, 1.0 / 3, 1.0 / 4));
