@@ -125,13 +125,13 @@ public static class Classification
                     f.Evidence.Add(new("Stellar flux", f.Transparency, f.Baselines["Stellar flux"], stellarFlux, $"Forced stellar flux reduced to {fluxRatio:P0} of nearby clear-frame baseline; lost detections remain in the measurement"));
                 if (lostStars)
                     f.Evidence.Add(new("Star count", f.StarCount, f.Baselines["Star count"], starDrop, $"Detected stars reduced to {starRatio:P0} of clear-frame baseline"));
-                bool elongated = fwhm>4 && fwhmRatio>1.25; // requires an unusually blurry frame; roundness alone can be imaging noise
+                bool blurred = fwhm>4 && fwhmRatio>1.25; // requires an unusually blurry frame; roundness alone can be imaging noise
                 bool elongatedFrame = elongation>4 && f.Ellipticity>f.Baselines["Ellipticity"]+.15;
                 // When precise matched-star shapes show that the change is below 0.10 even at the
                 // upper 3-sigma bound, the ellipticity flag is withdrawn and a contrary note is
                 // added.
                 if (elongatedFrame && f.AdditionalMeasurements.GetValueOrDefault("Matched shape samples")>=50 && f.AdditionalMeasurements.GetValueOrDefault("Matched shape reference frames")>=12 && f.AdditionalMeasurements.GetValueOrDefault("Matched shape uncertainty")>0 && f.AdditionalMeasurements["Matched shape uncertainty"]<=.025 && f.AdditionalMeasurements.GetValueOrDefault("Matched shape change")+3*f.AdditionalMeasurements["Matched shape uncertainty"]<.10) {elongatedFrame=false;f.Evidence.Add(new("Matched stellar shape", f.AdditionalMeasurements["Matched shape change"],.10,0,"Matched reference stars do not corroborate the detection-cohort elongation flag"));}
-                if (elongated) f.Evidence.Add(new("FWHM", f.Fwhm, f.Baselines["FWHM"], fwhm, $"Stellar width {fwhmRatio:0.00} × clear-frame baseline"));
+                if (blurred) f.Evidence.Add(new("FWHM", f.Fwhm, f.Baselines["FWHM"], fwhm, $"Stellar width {fwhmRatio:0.00} × clear-frame baseline"));
                 if (elongatedFrame) f.Evidence.Add(new("Ellipticity", f.Ellipticity, f.Baselines["Ellipticity"], elongation, $"Substantial stellar elongation ({f.Ellipticity:0.00} vs {f.Baselines["Ellipticity"]:0.00})"));
                 // This is the opposite test: the change is at least 0.10 even at the lower 3-sigma
                 // bound. It can hold only if the matched-shape check above left elongatedFrame set.
@@ -139,7 +139,7 @@ public static class Classification
                 if (stableStarShapes) f.Evidence.Add(new("Matched stellar shape", f.AdditionalMeasurements["Matched shape change"],0,f.AdditionalMeasurements["Matched shape change"]/f.AdditionalMeasurements["Matched shape uncertainty"],$"The same {f.AdditionalMeasurements["Matched shape samples"]:0} reference stars are {f.AdditionalMeasurements["Matched shape change"]:0.00} more elongated than in nearby clear frames (±{f.AdditionalMeasurements["Matched shape uncertainty"]:0.000}); a roundness outlier that stacking filters discard"));
                 // A blur-based tracking call needs FWHM above 1.65× the baseline together with
                 // both shape flags.
-                bool tracking = (elongated && elongatedFrame && fwhmRatio>1.65) || stableStarShapes;
+                bool tracking = (blurred && elongatedFrame && fwhmRatio>1.65) || stableStarShapes;
                 // Near-total star loss rejects the frame even when alignment is uncertain,
                 // provided the reference is reliable.
                 bool disappeared = f.StarCount<3 && f.Baselines["Star count"]>50;
@@ -150,7 +150,7 @@ public static class Classification
                 bool uncertain = (spatial ? f.AdditionalMeasurements.GetValueOrDefault("Alignment verified") <= 0 : lowSurvival) || f.Transparency <= 0 || f.Fwhm <= 0 || (spatial && Measurement("Forced flux samples")<20);
                 bool skyNoise = background>5 && noise>4 && Ratio("Background", f.Background)>1.4;
                 if (skyNoise) f.Evidence.Add(new("Sky noise", f.Noise, f.Baselines["Noise"], noise, "Background and sky noise are substantially above the clear-frame baseline"));
-                bool degraded = cloud || transparencyDrop || regionalFading || elongated || elongatedFrame || skyNoise || lostStars || lowSurvival;
+                bool degraded = cloud || transparencyDrop || regionalFading || blurred || elongatedFrame || skyNoise || lostStars || lowSurvival;
                 bool cloudTexture = degraded && spatial && Measurement("Cloud texture significance")>=10 && Measurement("Cloud texture connected coverage")>=.05 && Measurement("Cloud texture differential samples")>=20 && Measurement("Cloud texture differential flux ratio")>0
                     && ((Measurement("Cloud texture differential flux ratio")<=.98 && Measurement("Cloud texture differential flux deviation")>=2.5)
                         || (cloud && Measurement("Cloud texture significance")>=20 && Measurement("Cloud texture differential flux ratio")<=.985 && Measurement("Cloud texture differential flux deviation")>=1.5 && Measurement("Cloud aperture samples")>=20 && Measurement("Cloud aperture regions")>=2 && Measurement("Cloud aperture flux ratio")>0 && Measurement("Cloud aperture flux ratio")<=.93 && Measurement("Cloud aperture flux deviation")>=2.5));
@@ -169,10 +169,10 @@ public static class Classification
                 if (uncertain) f.Evidence.Add(new("Matching", f.MatchFraction, .35, 0, "Unverified geometric alignment or insufficient reference photometry; inspect manually"));
                 else if (lowSurvival) f.Evidence.Add(new("Alignment", f.AdditionalMeasurements.GetValueOrDefault("Alignment tight matches"),20,0,$"Star survival is low, but {f.AdditionalMeasurements.GetValueOrDefault("Alignment tight matches"):0} tight matches verify geometry; median residual {f.AdditionalMeasurements.GetValueOrDefault("Alignment median residual pixels"):0.00} source pixels"));
                 if (f.Warning != "") f.Evidence.Add(new("Metadata", 0, 0, 0, f.Warning));
-                if (!elongated) f.Evidence.Add(new("FWHM", f.Fwhm, f.Baselines["FWHM"], 0, "Stellar width is within the practical tolerance of nearby clear frames"));
+                if (!blurred) f.Evidence.Add(new("FWHM", f.Fwhm, f.Baselines["FWHM"], 0, "Stellar width is within the practical tolerance of nearby clear frames"));
                 // This adds the all-clear note only when the FWHM tolerance note is the sole piece
                 // of evidence.
-                if (!elongated && f.Evidence.Count == 1) f.Evidence.Add(new("Reference", f.Transparency, f.Baselines["Stellar flux"], 0, "Aligned sky structure, stellar flux and morphology show no substantial degradation"));
+                if (!blurred && f.Evidence.Count == 1) f.Evidence.Add(new("Reference", f.Transparency, f.Baselines["Stellar flux"], 0, "Aligned sky structure, stellar flux and morphology show no substantial degradation"));
                 // Score example: cloud significance 5, flux ratio 0.8 and FWHM ratio 1.2 give
                 // 100-20-5-2 = 73, clamped to the range 0 to 100.
                 f.Score = Math.Clamp(100 - 4*Math.Max(0,f.CloudSignificance) - 25*Math.Max(0,1-fluxRatio) - 10*Math.Max(0,fwhmRatio-1), 0, 100);

@@ -26,8 +26,8 @@ public static class StellarDetail
     /// </summary>
     public static Frame? Comparison(Project project, Frame selected)
     {
-        var normal = selected.Baselines.GetValueOrDefault("Ellipticity");
-        var width = selected.Baselines.GetValueOrDefault("FWHM");
+        var ellipticityBaseline = selected.Baselines.GetValueOrDefault("Ellipticity");
+        var fwhmBaseline = selected.Baselines.GetValueOrDefault("FWHM");
         if (!Aligned(selected)) return null;
         var matches = project.Frames.Where(f => f.Id != selected.Id &&
             f.Session == selected.Session && f.Effective == Verdict.Keep &&
@@ -35,8 +35,8 @@ public static class StellarDetail
             f.Width == selected.Width && f.Height == selected.Height && Aligned(f));
         // A baseline of zero or below disables its limit; e.g. FWHM baseline 3.0 admits frames
         // under 3.45. If no frame passes, all matches are used.
-        var nearest = matches.Where(f => (normal <= 0 || f.Ellipticity < normal + .06) &&
-            (width <= 0 || f.Fwhm < width * 1.15)).ToArray();
+        var nearest = matches.Where(f => (ellipticityBaseline <= 0 || f.Ellipticity < ellipticityBaseline + .06) &&
+            (fwhmBaseline <= 0 || f.Fwhm < fwhmBaseline * 1.15)).ToArray();
         return (nearest.Length > 0 ? nearest : matches)
             .OrderBy(f => Math.Abs(((f.Timestamp ?? default) - (selected.Timestamp ?? default)).TotalSeconds)).FirstOrDefault();
     }
