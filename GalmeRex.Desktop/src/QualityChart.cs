@@ -21,7 +21,7 @@ public sealed class QualityChart:Control{
  public event Action<Frame>?FrameClicked;
  public List<Frame>Frames{get;set;}=[];public Metric Metric{get;set;}=Metrics[0];public Frame? Selected{get;set;}
  public QualityChart(){MinHeight=110;PointerPressed+=OnPointer;}
- (double min,double max)Range(){var values=Frames.Where(f=>f.Measured&&f.Error=="").Select(Metric.Value).ToArray();var q1=Robust.Quantile(values,.01);var q3=Robust.Quantile(values,.99);var pad=Math.Max((q3-q1)*.12,Math.Abs(q3)*.025);q1-=pad;q3+=pad;if(Metric.Name!="Background")q1=Math.Max(0,q1);if(q3<=q1)q3=q1+1;return(q1,q3);}
+ (double min,double max)Range(){var values=Frames.Where(f=>f.Measured&&f.Error=="").Select(Metric.Value).ToArray();var low=Robust.Quantile(values,.01);var high=Robust.Quantile(values,.99);var pad=Math.Max((high-low)*.12,Math.Abs(high)*.025);low-=pad;high+=pad;if(Metric.Name!="Background")low=Math.Max(0,low);if(high<=low)high=low+1;return(low,high);}
  /// <summary>
  /// Hit-testing repeats Render's X/Y mapping with the layout constants written inline (54 left, 18
  /// right, 26 top, 27 bottom), so a change to either must be mirrored in the other.

@@ -54,8 +54,8 @@ public sealed class Analyzer
         {
             // A requested worker count is capped at the default, so a caller can lower parallelism
             // but never raise it.
-            var width = workers <= 0 ? ResourcePolicy.DefaultWorkers : Math.Clamp(workers, 1, ResourcePolicy.DefaultWorkers);
-            await Parallel.ForEachAsync(frames, new ParallelOptions { MaxDegreeOfParallelism = width, CancellationToken = ct }, async (frame, token) =>
+            var parallelism = workers <= 0 ? ResourcePolicy.DefaultWorkers : Math.Clamp(workers, 1, ResourcePolicy.DefaultWorkers);
+            await Parallel.ForEachAsync(frames, new ParallelOptions { MaxDegreeOfParallelism = parallelism, CancellationToken = ct }, async (frame, token) =>
             {
                 // Frames already measured and with a preview on disk skip pixel reading entirely.
                 if (frame.Error == "" && !(frame.Measured && File.Exists(ProjectStore.PreviewPath(directory, frame))))

@@ -68,10 +68,10 @@ public static class DenoisedPreview
                         // Distances up to 2*sigma^2, the expected squared difference of two noisy
                         // pixels, give weight one; beyond that the weight decays with scale
                         // 0.64*sigma^2.
-                        float common = MathF.Exp(
+                        float similarity = MathF.Exp(
                             -MathF.Max(0, local[i] - 2f * h2) / h2Scaled);
-                        weight[i] += common;
-                        output[i] += common *
+                        weight[i] += similarity;
+                        output[i] += similarity *
                             input[other + Reflect(x + dx, width)];
                     }
                 }
